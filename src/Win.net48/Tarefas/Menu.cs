@@ -1240,6 +1240,7 @@ namespace Tarefas
         {
             try
             {
+                if (!AguardarSqlDisponivel()) { Invoke(new Action(Application.Exit)); return; }
                 string sequenciaIni = ini.IniReadValue("BACKUP", "SEQUENCIA");
                 if (sequenciaIni == "")
                 {

@@ -1,0 +1,86 @@
+using System;
+using System.Data;
+using System.Data.SqlClient;
+using System.IO;
+
+namespace Principal
+{
+    // Conexão com o banco do ERP ([CONEXAO] do Parametros.ini).
+    // conectar() abre e devolve sempre a mesma conexão que desconectar() fecha.
+    public class Conexao
+    {
+        protected SqlConnection conn;
+
+        public Conexao() : this("CONEXAO")
+        {
+        }
+
+        protected Conexao(string secao)
+        {
+            conn = new SqlConnection(StringConexao(secao));
+        }
+
+        public static string StringConexao(string secao)
+        {
+            IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+            return $"Data Source={ini.IniReadValue(secao, "Servidor")};Initial Catalog={ini.IniReadValue(secao, "Banco")};User ID=sa;Password=SQL_PASSWORD;";
+        }
+
+        public SqlConnection conectar()
+        {
+            if (conn.State != ConnectionState.Open)
+            {
+                if (conn.State != ConnectionState.Closed)
+                    conn.Close();
+                conn.Open();
+            }
+            return conn;
+        }
+
+        public void desconectar()
+        {
+            if (conn.State != ConnectionState.Closed)
+                conn.Close();
+        }
+
+        public bool IsConnected()
+        {
+            try
+            {
+                conectar();
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+    }
+
+    // Banco de dados em nuvem da ObvaNo ([NUVEM]).
+    public class ConexaoNuvem : Conexao
+    {
+        public ConexaoNuvem() : base("NUVEM")
+        {
+        }
+    }
+
+    // Banco de transferência de produtos ([TRANSFERENCIA]).
+    public class ConexaoTransferencia : Conexao
+    {
+        public ConexaoTransferencia() : base("TRANSFERENCIA")
+        {
+        }
+    }
+
+    // Uma conexão nova e aberta para cada chamador (rotinas em threads).
+    public class ConexaoThread
+    {
+        public SqlConnection Nova()
+        {
+            SqlConnection con = new SqlConnection(Conexao.StringConexao("CONEXAO"));
+            con.Open();
+            return con;
+        }
+    }
+}
