@@ -42,7 +42,7 @@ espera_porta() {
 servicos() {
     local dir=$1
     PGBIN=$(ls -d /usr/lib/postgresql/*/bin | sort -V | tail -1)
-    mkdir -p "$dir/pg" "$dir/Maildir" "$dir/ftp/BackupClientes"
+    mkdir -p "$dir/pg" "$dir/Maildir/tmp" "$dir/Maildir/new" "$dir/Maildir/cur" "$dir/ftp/BackupClientes"
     chown postgres "$dir/pg"
     [ -f "$dir/pg/PG_VERSION" ] || runuser -u postgres -- "$PGBIN/initdb" -D "$dir/pg" -A trust -U postgres >/dev/null
     runuser -u postgres -- "$PGBIN/pg_ctl" -D "$dir/pg" -l "$dir/pg/server.log" -w \

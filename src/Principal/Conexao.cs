@@ -2,14 +2,16 @@ using System;
 using System.Data;
 using System.Data.SqlClient;
 using System.IO;
+using System.Threading;
 
 namespace Principal
 {
     // Conexão com o banco do ERP ([CONEXAO] do Parametros.ini).
-    // conectar() abre e devolve sempre a mesma conexão que desconectar() fecha.
+    // conectar() abre e devolve sempre a mesma conexão que desconectar() fecha (uma por thread,
+    // pois o Menu testa a conexão em nuvem numa tarefa enquanto a usa).
     public class Conexao
     {
-        protected SqlConnection conn;
+        private readonly ThreadLocal<SqlConnection> conexaoDaThread;
 
         public Conexao() : this("CONEXAO")
         {
@@ -17,7 +19,8 @@ namespace Principal
 
         protected Conexao(string secao)
         {
-            conn = new SqlConnection(StringConexao(secao));
+            string stringConexao = StringConexao(secao);
+            conexaoDaThread = new ThreadLocal<SqlConnection>(() => new SqlConnection(stringConexao));
         }
 
         public static string StringConexao(string secao)
@@ -28,6 +31,7 @@ namespace Principal
 
         public SqlConnection conectar()
         {
+            SqlConnection conn = conexaoDaThread.Value;
             if (conn.State != ConnectionState.Open)
             {
                 if (conn.State != ConnectionState.Closed)
@@ -39,6 +43,7 @@ namespace Principal
 
         public void desconectar()
         {
+            SqlConnection conn = conexaoDaThread.Value;
             if (conn.State != ConnectionState.Closed)
                 conn.Close();
         }

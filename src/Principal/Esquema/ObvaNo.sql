@@ -21,7 +21,7 @@ GO
 CREATE TABLE Secao (Codigo int PRIMARY KEY, Descricao varchar(60))
 GO
 CREATE TABLE Produto (Codigo int PRIMARY KEY, Descricao varchar(120), CodSecao int, Unidade varchar(6), NCM varchar(10),
-    ProdutoBal char(1), TipoBalanca varchar(10), CodigoBalanca varchar(10), Ativo char(1) DEFAULT 'S', CodTributacao int,
+    ProdutoBal char(1), TipoBalanca varchar(10), CodigoBalanca varchar(10), Ativo char(1) DEFAULT 'S', CodTributacao varchar(10),
     DescricaoBalanca varchar(60), PermiteDecimal char(1), DescricaoResumida varchar(60), ProdutoTransferido char(1) DEFAULT 'N')
 GO
 CREATE TABLE ProdutoPreco (Codigo int PRIMARY KEY, CodProduto int, CodEmp int, PrecoCusto decimal(18,2),
