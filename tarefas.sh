@@ -68,6 +68,9 @@ servicos() {
 
 # Parametros.ini da execução com os stand-ins.
 escreve_ini() {
+    local sequencia pasta
+    sequencia=$(sed -n 's/^SEQUENCIA=//p' "$1/Parametros.ini" 2>/dev/null | tr -d '\r')
+    pasta=$(sed -n 's/^PASTABACKUP=//p' "$1/Parametros.ini" 2>/dev/null | tr -d '\r')
     cat > "$1/Parametros.ini" <<INI
 [CONEXAO]
 Servidor=127.0.0.1
@@ -82,8 +85,8 @@ Servidor=127.0.0.1
 Banco=$BANCO_TRANSFERENCIA
 
 [BACKUP]
-SEQUENCIA=$(sed -n 's/^SEQUENCIA=//p' "$1/Parametros.ini" 2>/dev/null | tr -d '\r')
-PASTABACKUP=$(sed -n 's/^PASTABACKUP=//p' "$1/Parametros.ini" 2>/dev/null | tr -d '\r')
+SEQUENCIA=$sequencia
+PASTABACKUP=$pasta
 SERVIDORFTP=127.0.0.1:$FTP_PORTA/BackupClientes
 
 [EMAIL]
@@ -104,7 +107,7 @@ INI
 
 tela() {
     if [ -z "${DISPLAY:-}" ]; then
-        Xvfb :87 -screen 0 1280x800x24 >/dev/null 2>&1 &
+        Xvfb :87 -screen 0 1600x1000x24 >/dev/null 2>&1 &
         PIDS+=($!)
         export DISPLAY=:87
         sleep 1
