@@ -53,7 +53,7 @@ namespace Tarefas.Tests
 
             RodarAte("AFV", "Ciclo AFV #1 concluído");
 
-            Assert.Equal("JOAO DA SILVA|2|22.30", Sql("select min(NomeCliente) || '|' || count(1) || '|' || min(TotalVenda) from VendaIntegracaoC"));
+            Assert.Equal(2, Convert.ToInt32(Sql("select count(1) from VendaIntegracaoC where NomeCliente = 'JOAO DA SILVA' and TotalVenda = 22.30")));
             Assert.Equal(4, Convert.ToInt32(Sql("select count(1) from VendaIntegracaoD")));
             Assert.Equal(2.000m, Sql("select Quantidade from VendaIntegracaoD where CodigoOrigem = '501' and CodProduto = 1"));
             Assert.Equal(22.30m, Sql("select Valor from VendaIntegracaoPagamento where CodigoOrigem = '502'"));

@@ -51,7 +51,9 @@ namespace Tarefas.Tests
 
             Chamar("atualizaIBPT");
 
-            Assert.Equal("13.45|18.00|17.60", Sql("select AliqNacIBPTax || '|' || AliqEstIBPTax || '|' || AliqImpIBPTax from NCM where NCM = '22021000'"));
+            Assert.Equal(13.45m, Sql("select AliqNacIBPTax from NCM where NCM = '22021000'"));
+            Assert.Equal(18.00m, Sql("select AliqEstIBPTax from NCM where NCM = '22021000'"));
+            Assert.Equal(17.60m, Sql("select AliqImpIBPTax from NCM where NCM = '22021000'"));
             Assert.Equal(12.00m, Sql("select AliqEstIBPTax from NCM where NCM = '22011000'"));
             Assert.Equal(DateTime.Today, ((DateTime)Sql("select DataUltimaAtualizacaoIBPTax from Parametros_tb")).Date);
 

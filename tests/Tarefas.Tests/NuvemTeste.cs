@@ -52,7 +52,8 @@ namespace Tarefas.Tests
             Chamar("enviaDadoServidorObvaNo", "10");
 
             Assert.NotEqual(DBNull.Value, SqlNuvem("select DataHoraUltimaAberturaTarefas from Cliente where Codigo = 10"));
-            Assert.Equal("ANA,BETO", SqlNuvem("select string_agg(Usuario, ',' order by Usuario) from UsuarioClienteObvaNo where CodCliente = 10"));
+            Assert.Equal(2, Convert.ToInt32(SqlNuvem("select count(1) from UsuarioClienteObvaNo where CodCliente = 10")));
+            Assert.Equal(2, Convert.ToInt32(SqlNuvem("select count(1) from UsuarioClienteObvaNo where CodCliente = 10 and Usuario in ('ANA', 'BETO')")));
         }
 
         [Fact]
@@ -65,10 +66,18 @@ namespace Tarefas.Tests
             Sql("update Produto set ProdutoTransferido = 'S' where Codigo = 2");
             Chamar("enviaProdutosTransferencia");
 
-            using (SqlConnection con = new ConexaoTransferencia().conectar())
-            using (SqlCommand cmd = new SqlCommand(@"select (select count(1) from Secao) || '|' || (select string_agg(Codigo || ':' || ProdutoTransferido, ',') from Produto)
-                || '|' || (select string_agg(EAN, ',') from EAN) || '|' || (select string_agg(CodEmp || ':' || PrecoVenda, ',') from ProdutoPreco)", con))
-                Assert.Equal("1|1:N|7891000100103|1:9.90", cmd.ExecuteScalar());
+            object Transferencia(string sql)
+            {
+                using (SqlConnection con = new ConexaoTransferencia().conectar())
+                using (SqlCommand cmd = new SqlCommand(sql, con))
+                    return cmd.ExecuteScalar();
+            }
+            Assert.Equal(1, Convert.ToInt32(Transferencia("select count(1) from Secao")));
+            Assert.Equal("N", Transferencia("select ProdutoTransferido from Produto where Codigo = 1"));
+            Assert.Equal(1, Convert.ToInt32(Transferencia("select count(1) from Produto")));
+            Assert.Equal("7891000100103", Transferencia("select EAN from EAN"));
+            Assert.Equal(9.90m, Transferencia("select PrecoVenda from ProdutoPreco where CodProduto = 1 and CodEmp = 1"));
+            Assert.Equal(1, Convert.ToInt32(Transferencia("select count(1) from ProdutoPreco")));
             Assert.Equal(2, Convert.ToInt32(Sql("select count(1) from Produto where ProdutoTransferido = 'S'")));
         }
 
