@@ -126,7 +126,7 @@ case "${1:-}" in
         tela
         export TAREFAS_STUBS=$RUN/teste
         # O runner fica ao lado dos testes: sem AppDomain próprio, a pasta base é a do Parametros.ini.
-        cp ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/* "$BIN/"
+        cp "${NUGET_PACKAGES:-$HOME/.nuget/packages}"/xunit.runner.console/2.9.3/tools/net48/* "$BIN/"
         cd "$BIN"
         mono xunit.console.exe Tarefas.Tests.dll -noshadow -parallel none -appdomains denied
         ;;

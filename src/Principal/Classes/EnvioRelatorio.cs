@@ -61,13 +61,11 @@ namespace Principal.Classes
 
         public void envioRelatorioDiario(int codEmp, string nome)
         {
+            string email = new BuscaCampoTabela().buscaCampoTabela("isnull(Email, '')", "Empresa", codEmp.ToString());
+            if (email == "")
+                return;
             using (SqlConnection con = new ConexaoThread().Nova())
-            {
-                string email = new BuscaCampoTabela().buscaCampoTabela("isnull(Email, '')", "Empresa", codEmp.ToString());
-                if (email == "")
-                    return;
                 enviaEmail(email, $"Relatório diário de vendas - {nome}", resumoVendas(con, codEmp, DateTime.Today));
-            }
         }
 
         // Relatório de vendas do dia anterior, uma vez por dia (Empresa.DataUltimoEnvioRelatorioEmail).
