@@ -25,7 +25,7 @@ namespace Principal
 
         public static string StringConexao(string secao)
         {
-            IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+            IniFile ini = IniFile.Parametros();
             return $"Data Source={ini.IniReadValue(secao, "Servidor")};Initial Catalog={ini.IniReadValue(secao, "Banco")};User ID=sa;Password=SQL_PASSWORD;";
         }
 

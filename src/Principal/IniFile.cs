@@ -16,6 +16,12 @@ namespace Principal
             path = INIPath;
         }
 
+        // O Parametros.ini ao lado do executável.
+        public static IniFile Parametros()
+        {
+            return new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+        }
+
         public string IniReadValue(string Section, string Key)
         {
             lock (travaArquivo)

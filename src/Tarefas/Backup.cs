@@ -8,7 +8,7 @@ namespace Tarefas
     // Configura a pasta da cópia local do backup ([BACKUP] PASTABACKUP).
     public class Backup : Form
     {
-        private readonly IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+        private readonly IniFile ini = IniFile.Parametros();
         private readonly TextBox txtPasta = new TextBox { Left = 12, Top = 32, Width = 360, Name = "txtPasta" };
         private readonly Button btnPasta = new Button { Left = 380, Top = 30, Width = 40, Text = "...", Name = "btnPasta" };
         private readonly Button btnSalvar = new Button { Left = 300, Top = 70, Width = 120, Text = "Salvar", Name = "btnSalvar" };

@@ -10,7 +10,7 @@ namespace Tarefas
         // Envia o arquivo para "host:porta/pasta"; [BACKUP] SERVIDORFTP, quando informado, substitui o endereço.
         public void Uploud(string endereco, string usuario, string senha, string arquivo)
         {
-            IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+            IniFile ini = IniFile.Parametros();
             string servidor = ini.IniReadValue("BACKUP", "SERVIDORFTP");
             if (servidor != "")
                 endereco = servidor;

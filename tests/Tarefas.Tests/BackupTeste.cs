@@ -7,7 +7,7 @@ namespace Tarefas.Tests
 {
     public class BackupTeste : Teste
     {
-        private readonly IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+        private readonly IniFile ini = IniFile.Parametros();
         private readonly string copia = Path.Combine(Path.GetTempPath(), "tarefas-copia-backup");
         private readonly string ftp = Path.Combine(Environment.GetEnvironmentVariable("TAREFAS_STUBS"), "ftp", "BackupClientes");
 

@@ -107,7 +107,7 @@ namespace Principal.Classes
                         new XElement(ns + "pag", new XElement(ns + "detPag", new XElement(ns + "xPag", tipoPagamento), new XElement(ns + "vPag", numero(total)))))));
                     string xml = nfe.ToString(SaveOptions.DisableFormatting);
 
-                    IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+                    IniFile ini = IniFile.Parametros();
                     XElement retorno;
                     using (HttpClient cliente = new HttpClient())
                     {

@@ -13,7 +13,7 @@ namespace Principal.Classes
         // Envia um e-mail pelo servidor SMTP de [EMAIL] do Parametros.ini.
         public static void enviaEmail(string destino, string assunto, string corpo, Dictionary<string, string> anexos = null)
         {
-            IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+            IniFile ini = IniFile.Parametros();
             using (SmtpClient smtp = new SmtpClient(ini.IniReadValue("EMAIL", "Servidor"), int.Parse(ini.IniReadValue("EMAIL", "Porta"))))
             using (MailMessage mensagem = new MailMessage(ini.IniReadValue("EMAIL", "Remetente"), destino, assunto, corpo))
             {

@@ -32,7 +32,7 @@ namespace Principal.Classes
         // Consulta as alíquotas do NCM na API de produtos do IBPT ([IBPT] URL e TOKEN, CNPJ da empresa 1).
         public GenericResult<ibptax> consultaNCM(string ncm, string uf, string ex)
         {
-            IniFile ini = new IniFile(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Parametros.ini"));
+            IniFile ini = IniFile.Parametros();
             string url = ini.IniReadValue("IBPT", "URL");
             if (url == "")
                 url = "https://apidoni.ibpt.org.br/api/v1/produtos";
