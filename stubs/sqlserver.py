@@ -7,7 +7,7 @@ Only the T-SQL that Tarefas uses is translated (GETDATE, ISNULL, DATEADD, CONVER
 TOP n, SCOPE_IDENTITY, identity columns, @parameters, BACKUP DATABASE ... TO DISK as a pg_dump).
 Usage: sqlserver.py --pg-host DIR --pg-port N --schema Banco=file.sql ... --default-schema file.sql
 """
-import argparse, datetime, decimal, os, re, socket, socketserver, struct, subprocess, threading
+import argparse, datetime, decimal, os, re, socketserver, struct, subprocess, threading
 import psycopg2
 
 ARGS = None
