@@ -57,6 +57,7 @@ namespace Tarefas.Tests
             Assert.Equal(4, Convert.ToInt32(Sql("select count(1) from VendaIntegracaoD")));
             Assert.Equal(2.000m, Sql("select Quantidade from VendaIntegracaoD where CodigoOrigem = '501' and CodProduto = 1"));
             Assert.Equal(22.30m, Sql("select Valor from VendaIntegracaoPagamento where CodigoOrigem = '502'"));
+            Assert.Equal(DateTime.Today.AddHours(9), Sql("select DataHora from VendaIntegracaoC where CodigoOrigem = '501'"));
             Assert.Equal(new[] { "I", "I" }, StatusNaApi);
         }
 

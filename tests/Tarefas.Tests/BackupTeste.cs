@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using System.Windows.Forms;
 using Principal;
 using Xunit;
 
@@ -33,6 +36,47 @@ namespace Tarefas.Tests
             Assert.Equal(10, SqlNuvem("select CodCliente from ControleBackupCliente where Arquivo = 'LOJA_UM_3.bkp'"));
             Assert.Equal("4", ini.IniReadValue("BACKUP", "SEQUENCIA"));
             Assert.Contains("Backup registrado no controle interno ObvaNo.", Log);
+        }
+
+        [Fact]
+        public void SemPastaATelaAbreNaThreadDaJanelaEAPastaDigitadaRecebeACopia()
+        {
+            string digitada = Path.Combine(Path.GetTempPath(), "tarefas-pasta-digitada");
+            if (Directory.Exists(digitada))
+                Directory.Delete(digitada, true);
+            ini.IniWriteValue("BACKUP", "SEQUENCIA", "1");
+            ini.IniWriteValue("BACKUP", "PASTABACKUP", "");
+            IntPtr janela = menu.Handle;
+            bool? naThreadDaJanela = null;
+
+            // Responde como o usuário: digita a pasta na tela de backup e salva.
+            Timer usuario = new Timer { Interval = 300 };
+            usuario.Tick += (s, e) =>
+            {
+                Backup tela = Application.OpenForms.OfType<Backup>().FirstOrDefault(f => f.Visible);
+                if (tela == null || naThreadDaJanela != null)
+                    return;
+                naThreadDaJanela = !tela.InvokeRequired;
+                tela.Invoke(new Action(() =>
+                {
+                    tela.Controls.Find("txtPasta", false)[0].Text = digitada;
+                    tela.Controls.OfType<Button>().First(b => b.Text == "Salvar").PerformClick();
+                }));
+            };
+            usuario.Start();
+            Task backup = Task.Run(() => Chamar("efeturaBackup", "LOJA UM"));
+            for (int i = 0; i < 600 && !backup.IsCompleted; i++)
+            {
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(100);
+            }
+            usuario.Stop();
+
+            Assert.True(backup.IsCompleted, Log);
+            Assert.True(naThreadDaJanela);
+            Assert.Equal(digitada, ini.IniReadValue("BACKUP", "PASTABACKUP"));
+            Assert.True(File.Exists(Path.Combine(digitada, "LOJA_UM_1.bkp")));
+            Assert.True(File.Exists(Path.Combine(ftp, "LOJA_UM_1.bkp")));
         }
 
         [Fact]

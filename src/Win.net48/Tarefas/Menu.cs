@@ -1025,7 +1025,7 @@ namespace Tarefas
                     try
                     {
                         Backup f = new Backup();
-                        f.ShowDialog();
+                        Invoke(new Action(() => f.ShowDialog()));
                         // recarrega depois que salvar
                         pastaBackupIni = ini.IniReadValue("BACKUP", "PASTABACKUP");
                     }
@@ -2142,8 +2142,8 @@ namespace Tarefas
                             out codCliente,
                             out totalVenda,
                             out observacaoVenda,
-                            out dataMovimento,
                             out dataHoraMovimento,
+                            out dataMovimento,
                             out codigoVendedor,
                             out codigoEmpresa,
                             out usuarioVenda
@@ -3143,6 +3143,7 @@ VALUES
             {
                 buscaPrecoGertecCts?.Cancel();
                 buscaPrecoGertec?.Dispose();
+                notifyTarefas.Dispose();
             }
             catch
             {
