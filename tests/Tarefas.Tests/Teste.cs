@@ -109,10 +109,15 @@ namespace Tarefas.Tests
                 .ToArray();
         }
 
+        // Rotinas contínuas do Menu que este teste iniciou: param no fim do teste, para não rodarem nos seguintes.
+        private readonly System.Collections.Generic.List<System.Threading.Thread> rotinas = new System.Collections.Generic.List<System.Threading.Thread>();
+
         // Roda uma rotina contínua do Menu até o log mostrar o texto esperado.
         protected void RodarAte(string rotina, string esperado, int segundos = 60)
         {
-            System.Threading.Tasks.Task.Run(() => Chamar(rotina));
+            var thread = new System.Threading.Thread(() => Chamar(rotina)) { IsBackground = true };
+            rotinas.Add(thread);
+            thread.Start();
             for (int i = 0; i < segundos * 10 && !Log.Contains(esperado); i++)
                 System.Threading.Thread.Sleep(100);
             Assert.True(Log.Contains(esperado), Log);
@@ -120,6 +125,11 @@ namespace Tarefas.Tests
 
         public void Dispose()
         {
+            foreach (var thread in rotinas)
+            {
+                thread.Abort();
+                thread.Join(10000);
+            }
             menu.Dispose();
         }
     }
