@@ -48,7 +48,7 @@ namespace Principal.Classes
                 "@NumeroPedido", numeroPedido, "@Documento", documento, "@NomeCliente", nomeCliente, "@CpfCliente", cpfCliente,
                 "@Telefone", telefone, "@TipoVenda", tipoVenda, "@Endereco", endereco, "@Numero", numero, "@Bairro", bairro,
                 "@Cidade", cidade, "@Estado", estado, "@Cep", cep, "@Complemento", complemento, "@Email", email,
-                "@DataEntrega", DateTime.Parse(dataEntrega), "@Observacao", observacao, "@CodCliente", Inteiro(codCliente),
+                "@DataEntrega", dataEntrega == "" ? (object)DBNull.Value : DateTime.Parse(dataEntrega), "@Observacao", observacao, "@CodCliente", Inteiro(codCliente),
                 "@CodEmp", codEmp, "@CodVendedor", codVendedor);
         }
 
