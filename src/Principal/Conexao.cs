@@ -26,7 +26,7 @@ namespace Principal
         public static string StringConexao(string secao)
         {
             IniFile ini = IniFile.Parametros();
-            return $"Data Source={ini.IniReadValue(secao, "Servidor")};Initial Catalog={ini.IniReadValue(secao, "Banco")};User ID=sa;Password=SQL_PASSWORD;";
+            return $"Data Source={ini.IniReadValue(secao, "Servidor")};Initial Catalog={ini.IniReadValue(secao, "Banco")};User ID=sa;Password={ini.IniReadValue(secao, "Senha")};";
         }
 
         public SqlConnection conectar()

@@ -51,6 +51,7 @@ namespace Tarefas
         {
             using (terminal)
             using (NetworkStream fluxo = terminal.GetStream())
+            using (token.Register(terminal.Close))
             {
                 log($"Terminal Gertec conectado: {terminal.Client.RemoteEndPoint}", "INFO");
                 byte[] buffer = new byte[256];
@@ -69,6 +70,10 @@ namespace Tarefas
                     }
                 }
                 catch (Exception) when (token.IsCancellationRequested) { }
+                catch (Exception erro)
+                {
+                    log("Erro no terminal Busca Preco Gertec: " + erro.Message, "ERRO");
+                }
             }
         }
 

@@ -16,7 +16,7 @@ namespace Tarefas
         {
             Directory.SetCurrentDirectory(AppDomain.CurrentDomain.BaseDirectory);
 
-            // Verificação extra: se outro processo do mesmo executável já existir, encerrar silenciosamente
+            // Verificação extra: se outro processo do mesmo executável, iniciado antes, já existir, encerrar silenciosamente
             if (JaExisteOutroProcessoTarefas())
                 return;
 
@@ -39,7 +39,7 @@ namespace Tarefas
                 string nomeExe = atual.ProcessName;
 
                 return Process.GetProcessesByName(nomeExe)
-                              .Any(p => p.Id != atual.Id);
+                              .Any(p => p.Id != atual.Id && (p.StartTime < atual.StartTime || p.StartTime == atual.StartTime && p.Id < atual.Id));
             }
             catch
             {

@@ -77,5 +77,39 @@ namespace Tarefas.Tests
             Assert.Equal(DateTime.Today.AddDays(30), Sql("select DataVencimento from ContaReceber where CodCliente = 999"));
             Assert.Equal(new[] { "I", "I" }, StatusNaApi);
         }
+
+        [Fact]
+        public void FalhaAoBuscarItensOuContasDeixaOPedidoPendente()
+        {
+            Parametro("INTEGRA_VENDA_AUTOMATICAMENTE_COMERCIAL", 1, "S");
+            Parametro("INTEGRA_VENDA_AUTOMATICAMENTE_COMERCIAL", 2, "S");
+            PedidosNaApi();
+            JObject api = Api;
+            api["afv_pedidos"][0]["Itens"] = new JObject { ["erro"] = "tempo esgotado" };
+            api["afv_pedidos"][1]["Receber"] = new JObject { ["erro"] = "tempo esgotado" };
+            Api = api;
+
+            RodarAte("AFV", "Ciclo AFV #1 concluído");
+
+            Assert.Contains("Falha ao buscar itens da venda AFV #501", Log);
+            Assert.Contains("Falha ao buscar contas a receber da venda AFV #502", Log);
+            Assert.Equal(0, Convert.ToInt32(Sql("select count(1) from VendaC")));
+            Assert.Equal(new[] { "P", "P" }, StatusNaApi);
+        }
+
+        [Fact]
+        public void PedidoComErroNaoParaAIntegracaoDasOutrasEmpresas()
+        {
+            PedidosNaApi();
+            JObject api = Api;
+            api["afv_pedidos"][0]["CodEmp"] = "";
+            Api = api;
+
+            RodarAte("AFV", "Ciclo AFV #1 concluído");
+
+            Assert.Contains("Erro na integração AFV - Empresa LOJA UM", Log);
+            Assert.Equal(1, Convert.ToInt32(Sql("select count(1) from VendaIntegracaoC where CodigoOrigem = '502'")));
+            Assert.Equal(new[] { "P", "I" }, StatusNaApi);
+        }
     }
 }

@@ -32,6 +32,10 @@ namespace Tarefas.Tests
                     Assert.Equal("#REFRIGERANTE COLA 2L|R$ 9,90", Consulta("7891000100103"));
                     Assert.Equal("#AGUA MINERAL 500ML|R$ 2,50", Consulta("2"));
                     Assert.Equal("#nfound", Consulta("7890000000000"));
+
+                    Sql("update ProdutoPreco set PrecoVenda = null where CodProduto = 2");
+                    Assert.Equal("", Consulta("2"));
+                    Assert.Contains("Erro no terminal Busca Preco Gertec", Log);
                 }
             }
             finally

@@ -35,6 +35,19 @@ namespace Tarefas.Tests
             Assert.Equal(2, Convert.ToInt32(Sql("select count(1) from Ruptura")));
         }
 
+        [Fact]
+        public void ErroNumPassoNaoEncerraOCicloPrincipal()
+        {
+            Parametro("ENVIA_BACKUP_SERVIDOR_OBVANO", 0, "N");
+            Parametro("ENVIA_XML_CONTADOR_AUTOMATICAMENTE", 1, "N");
+            Parametro("ENVIA_XML_CONTADOR_AUTOMATICAMENTE", 2, "N");
+            Parametro("EMPRESAS_CALCULO_MEDIA_VENDAS", 0, "1;2");
+
+            RodarAte("executa", "Ciclo 1 concluído");
+
+            Assert.Contains("Erro no ciclo 1", Log);
+        }
+
         private static void AliquotasNaApi(bool ambos)
         {
             JObject ncm = JObject.Parse(@"{""22021000"": {""Nacional"": 13.45, ""Importado"": 17.6, ""Estadual"": {""SP"": 18, ""RJ"": 20}}}");

@@ -108,5 +108,16 @@ namespace Tarefas.Tests
             Assert.Null(api["vendas"]["11222333000181"]["77"]);
             Assert.Equal("S", Sql("select EnviadoServidor from VendaCancelamentoC where CodVendaC = 77"));
         }
+
+        [Fact]
+        public void ErroNumCicloNaoEncerraASincronizacaoNuvem()
+        {
+            Sql(@"insert into VendaC (CodCliente, NomeCliente, TotalVenda, CodEmp, DataMovimento, DataHora, Status)
+                values (null, 'CONSUMIDOR', 7.50, 1, cast(getdate() as date), getdate(), 'F')");
+
+            RodarAte("enviaDadosComercialNuvem", "Ciclo #1 concluído");
+
+            Assert.Contains("Erro na sincronização nuvem", Log);
+        }
     }
 }

@@ -90,179 +90,184 @@ namespace Tarefas
             while (posicao == 0)
             {
                 AdicionarLog($"═══ Ciclo {cicloExecucao} iniciado ═══", "INICIO");
-                LimparLogProdutoPreco();
-                string nomeEmpresa = "";
-                List<empresas> listandoEmpresas = new List<empresas>();
-
-                AdicionarLog("Buscando empresas ativas...", "DB");
-                string sql = "select Codigo, NomeReduzido, Razao, Cnpj from Empresa where Inativo = 'N'";
-
-                using (SqlConnection con = conexao.Nova())
-                using (SqlCommand cmd = new SqlCommand(sql, con))
-                using (SqlDataReader dr = cmd.ExecuteReader())
-                {
-                    int contEmpresa = 0;
-                    while (dr.Read())
-                    {
-                        if (contEmpresa == 0)
-                            nomeEmpresa = dr["NomeReduzido"].ToString();
-
-                        empresas emp = new empresas();
-                        emp.codigoEmpresa = int.Parse(dr["Codigo"].ToString());
-                        emp.nomeEmpresa = dr["Razao"].ToString();
-                        string cnpj = dr["Cnpj"].ToString().Replace(".", "").Replace("-", "")
-                            .Replace("(", "").Replace(")", "").Replace(",", "").Replace(" ", "").Replace("/", "");
-                        emp.cnpj = cnpj;
-                        listandoEmpresas.Add(emp);
-
-                        contEmpresa++;
-                    }
-                    AdicionarLog($"{contEmpresa} empresa(s) encontrada(s)", "SUCESSO");
-                }
-
-                AdicionarLog("Verificando status de bloqueio no sistema ObvaNo...", "API");
-                string codigoClienteObvaNo = "";
                 try
                 {
-                    string statusBloqueio = "";
+                    LimparLogProdutoPreco();
+                    string nomeEmpresa = "";
+                    List<empresas> listandoEmpresas = new List<empresas>();
 
-                    System.Net.ServicePointManager.SecurityProtocol =
-                        System.Net.SecurityProtocolType.Tls
-                        | System.Net.SecurityProtocolType.Tls11
-                        | System.Net.SecurityProtocolType.Tls12;
+                    AdicionarLog("Buscando empresas ativas...", "DB");
+                    string sql = "select Codigo, NomeReduzido, Razao, Cnpj from Empresa where Inativo = 'N'";
 
-                    using (System.Net.Http.HttpClient cliente = new System.Net.Http.HttpClient())
+                    using (SqlConnection con = conexao.Nova())
+                    using (SqlCommand cmd = new SqlCommand(sql, con))
+                    using (SqlDataReader dr = cmd.ExecuteReader())
                     {
-                        string urlConsulta =
-                            "http://api.obvano.example/api/cliente/buscar/" + listandoEmpresas[0].cnpj;
-
-                        HttpResponseMessage r = cliente.GetAsync(urlConsulta).Result;
-
-                        if (r.IsSuccessStatusCode)
+                        int contEmpresa = 0;
+                        while (dr.Read())
                         {
-                            string json = r.Content.ReadAsStringAsync().Result;
+                            if (contEmpresa == 0)
+                                nomeEmpresa = dr["NomeReduzido"].ToString();
 
-                            ClienteInfo clienteInfo =
-                                Newtonsoft.Json.JsonConvert.DeserializeObject<ClienteInfo>(json);
+                            empresas emp = new empresas();
+                            emp.codigoEmpresa = int.Parse(dr["Codigo"].ToString());
+                            emp.nomeEmpresa = dr["Razao"].ToString();
+                            string cnpj = dr["Cnpj"].ToString().Replace(".", "").Replace("-", "")
+                                .Replace("(", "").Replace(")", "").Replace(",", "").Replace(" ", "").Replace("/", "");
+                            emp.cnpj = cnpj;
+                            listandoEmpresas.Add(emp);
 
-                            if (clienteInfo != null)
+                            contEmpresa++;
+                        }
+                        AdicionarLog($"{contEmpresa} empresa(s) encontrada(s)", "SUCESSO");
+                    }
+
+                    AdicionarLog("Verificando status de bloqueio no sistema ObvaNo...", "API");
+                    string codigoClienteObvaNo = "";
+                    try
+                    {
+                        string statusBloqueio = "";
+
+                        System.Net.ServicePointManager.SecurityProtocol =
+                            System.Net.SecurityProtocolType.Tls12;
+
+                        using (System.Net.Http.HttpClient cliente = new System.Net.Http.HttpClient())
+                        {
+                            string urlConsulta =
+                                "http://api.obvano.example/api/cliente/buscar/" + listandoEmpresas[0].cnpj;
+
+                            HttpResponseMessage r = cliente.GetAsync(urlConsulta).Result;
+
+                            if (r.IsSuccessStatusCode)
                             {
-                                codigoClienteObvaNo = clienteInfo.Codigo;
-                                statusBloqueio = clienteInfo.BloqueiaVendaCrediario;
+                                string json = r.Content.ReadAsStringAsync().Result;
 
-                                AdicionarLog("Status bloqueio: " + statusBloqueio, "INFO");
+                                ClienteInfo clienteInfo =
+                                    Newtonsoft.Json.JsonConvert.DeserializeObject<ClienteInfo>(json);
+
+                                if (clienteInfo != null)
+                                {
+                                    codigoClienteObvaNo = clienteInfo.Codigo;
+                                    statusBloqueio = clienteInfo.BloqueiaVendaCrediario;
+
+                                    AdicionarLog("Status bloqueio: " + statusBloqueio, "INFO");
+                                }
+                            }
+                            else
+                            {
+                                AdicionarLog("Cliente não encontrado na API", "AVISO");
                             }
                         }
-                        else
+
+                        if (!string.IsNullOrWhiteSpace(statusBloqueio))
                         {
-                            AdicionarLog("Cliente não encontrado na API", "AVISO");
+                            string sistemaBloqueado = statusBloqueio == "S" ? "S" : "N";
+
+                            using (SqlConnection conBloqueio = conexao.Nova())
+                            using (SqlCommand cmdBloqueio = new SqlCommand(
+                                "UPDATE Parametros_tb SET SistemaBloqueado = @SistemaBloqueado",
+                                conBloqueio))
+                            {
+                                cmdBloqueio.Parameters.AddWithValue(
+                                    "@SistemaBloqueado",
+                                    sistemaBloqueado);
+
+                                cmdBloqueio.ExecuteNonQuery();
+                            }
+
+                            AdicionarLog("Parâmetro de bloqueio atualizado: " +
+                                sistemaBloqueado, "SUCESSO");
                         }
                     }
-
-                    if (!string.IsNullOrWhiteSpace(statusBloqueio))
+                    catch (Exception ex)
                     {
-                        string sistemaBloqueado = statusBloqueio == "S" ? "S" : "N";
-
-                        using (SqlConnection conBloqueio = conexao.Nova())
-                        using (SqlCommand cmdBloqueio = new SqlCommand(
-                            "UPDATE Parametros_tb SET SistemaBloqueado = @SistemaBloqueado",
-                            conBloqueio))
-                        {
-                            cmdBloqueio.Parameters.AddWithValue(
-                                "@SistemaBloqueado",
-                                sistemaBloqueado);
-
-                            cmdBloqueio.ExecuteNonQuery();
-                        }
-
-                        AdicionarLog("Parâmetro de bloqueio atualizado: " +
-                            sistemaBloqueado, "SUCESSO");
+                        AdicionarLog("Erro ao verificar bloqueio: " + ex.Message, "ERRO");
                     }
+
+                    AdicionarLog("Iniciando envio de XML para contadores...", "EMAIL");
+                    foreach (var empresa in listandoEmpresas)
+                    {
+                        string buscaenvioXMLContador = pd.buscaParametroDinamicoThreadSafe(
+                            "ENVIA_XML_CONTADOR_AUTOMATICAMENTE",
+                            empresa.codigoEmpresa,
+                            "GERAL",
+                            "ENVIA O XML DAS NOTAS FISCAIS PARA O CONTADOR AUTOMATICAMENTE",
+                            "S");
+
+                        if (buscaenvioXMLContador == "S")
+                        {
+                            AdicionarLog($"--- Enviando XML - Empresa: {empresa.nomeEmpresa} ---", "INICIO");
+                            DocumentosEletronicos doc = new DocumentosEletronicos();
+                            doc.envioXMLContadorNOVO(empresa.codigoEmpresa, empresa.nomeEmpresa, (mensagem, tipo) => AdicionarLog(mensagem, tipo));
+                            AdicionarLog($"--- Processo concluído - Empresa: {empresa.nomeEmpresa} ---", "FIM");
+                        }
+                    }
+
+                    string sistemaBloqueadoAtual = "N";
+
+                    using (SqlConnection con = conexao.Nova())
+                    using (SqlCommand cmd = new SqlCommand(
+                        "select isnull(SistemaBloqueado,'N') SistemaBloqueado from Parametros_tb",
+                        con))
+                    using (SqlDataReader dr = cmd.ExecuteReader())
+                    {
+                        if (dr.Read())
+                            sistemaBloqueadoAtual = dr["SistemaBloqueado"].ToString();
+                    }
+
+                    string buscaBackup = pd.buscaParametroDinamicoThreadSafe(
+                        "ENVIA_BACKUP_SERVIDOR_OBVANO",
+                        0,
+                        "GERAL",
+                        "ENVIA ARQUIVO BACKUP",
+                        "S");
+                    if (buscaBackup == "S" && sistemaBloqueadoAtual == "N")
+                    {
+                        AdicionarLog("Iniciando rotina de backup...", "BACKUP");
+                        efeturaBackup(nomeEmpresa);
+                    }
+                    else
+                    {
+                        if (sistemaBloqueadoAtual == "S")
+                            AdicionarLog("Backup cancelado: sistema bloqueado", "AVISO");
+                    }
+
+                    AdicionarLog("Enviando relatórios...", "EMAIL");
+                    enviarRelatorios();
+                    envioRelatorioEmail();
+
+                    string atualizaMedia = pd.buscaParametroDinamicoThreadSafe(
+                        "EMPRESAS_CALCULO_MEDIA_VENDAS",
+                        0,
+                        "MEDIA_VENDAS",
+                        "EMPRESAS QUE SERÃO REALIZADAS O CÁLCULO DE MÉDIA",
+                        "N");
+
+                    if (atualizaMedia != "N")
+                    {
+                        AdicionarLog("Calculando média de vendas e ruptura...", "INFO");
+                        List<int> listaEmpresas = atualizaMedia.Split(',').Select(int.Parse).ToList();
+                        foreach (int cod in listaEmpresas)
+                        {
+                            media.calculaMediaVendas(cod);
+                            ruptura.calculaRuptura(cod);
+                        }
+                        AdicionarLog("Cálculos concluídos", "SUCESSO");
+                    }
+
+                    AdicionarLog("Enviando dados para servidor ObvaNo...", "API");
+                    enviaDadoServidorObvaNo(codigoClienteObvaNo);
+
+                    AdicionarLog("Verificando produtos para transferência...", "INFO");
+                    enviaProdutosTransferencia();
+
+                    AdicionarLog("Atualizando IBPT...", "INFO");
+                    atualizaIBPT();
                 }
                 catch (Exception ex)
                 {
-                    AdicionarLog("Erro ao verificar bloqueio: " + ex.Message, "ERRO");
+                    AdicionarLog($"Erro no ciclo {cicloExecucao}: " + ex.Message, "ERRO");
                 }
-
-                AdicionarLog("Iniciando envio de XML para contadores...", "EMAIL");
-                foreach (var empresa in listandoEmpresas)
-                {
-                    string buscaenvioXMLContador = pd.buscaParametroDinamicoThreadSafe(
-                        "ENVIA_XML_CONTADOR_AUTOMATICAMENTE",
-                        empresa.codigoEmpresa,
-                        "GERAL",
-                        "ENVIA O XML DAS NOTAS FISCAIS PARA O CONTADOR AUTOMATICAMENTE",
-                        "S");
-
-                    if (buscaenvioXMLContador == "S")
-                    {
-                        AdicionarLog($"--- Enviando XML - Empresa: {empresa.nomeEmpresa} ---", "INICIO");
-                        DocumentosEletronicos doc = new DocumentosEletronicos();
-                        doc.envioXMLContadorNOVO(empresa.codigoEmpresa, empresa.nomeEmpresa, (mensagem, tipo) => AdicionarLog(mensagem, tipo));
-                        AdicionarLog($"--- Processo concluído - Empresa: {empresa.nomeEmpresa} ---", "FIM");
-                    }
-                }
-
-                string sistemaBloqueadoAtual = "N";
-
-                using (SqlConnection con = conexao.Nova())
-                using (SqlCommand cmd = new SqlCommand(
-                    "select isnull(SistemaBloqueado,'N') SistemaBloqueado from Parametros_tb",
-                    con))
-                using (SqlDataReader dr = cmd.ExecuteReader())
-                {
-                    if (dr.Read())
-                        sistemaBloqueadoAtual = dr["SistemaBloqueado"].ToString();
-                }
-
-                string buscaBackup = pd.buscaParametroDinamicoThreadSafe(
-                    "ENVIA_BACKUP_SERVIDOR_OBVANO",
-                    0,
-                    "GERAL",
-                    "ENVIA ARQUIVO BACKUP",
-                    "S");
-                if (buscaBackup == "S" && sistemaBloqueadoAtual == "N")
-                {
-                    AdicionarLog("Iniciando rotina de backup...", "BACKUP");
-                    efeturaBackup(nomeEmpresa);
-                }
-                else
-                {
-                    if (sistemaBloqueadoAtual == "S")
-                        AdicionarLog("Backup cancelado: sistema bloqueado", "AVISO");
-                }
-
-                AdicionarLog("Enviando relatórios...", "EMAIL");
-                enviarRelatorios();
-                envioRelatorioEmail();
-
-                string atualizaMedia = pd.buscaParametroDinamicoThreadSafe(
-                    "EMPRESAS_CALCULO_MEDIA_VENDAS",
-                    0,
-                    "MEDIA_VENDAS",
-                    "EMPRESAS QUE SERÃO REALIZADAS O CÁLCULO DE MÉDIA",
-                    "N");
-
-                if (atualizaMedia != "N")
-                {
-                    AdicionarLog("Calculando média de vendas e ruptura...", "INFO");
-                    List<int> listaEmpresas = atualizaMedia.Split(',').Select(int.Parse).ToList();
-                    foreach (int cod in listaEmpresas)
-                    {
-                        media.calculaMediaVendas(cod);
-                        ruptura.calculaRuptura(cod);
-                    }
-                    AdicionarLog("Cálculos concluídos", "SUCESSO");
-                }
-
-                AdicionarLog("Enviando dados para servidor ObvaNo...", "API");
-                enviaDadoServidorObvaNo(codigoClienteObvaNo);
-
-                AdicionarLog("Verificando produtos para transferência...", "INFO");
-                enviaProdutosTransferencia();
-
-                AdicionarLog("Atualizando IBPT...", "INFO");
-                atualizaIBPT();
 
                 AdicionarLog($"═══ Ciclo {cicloExecucao} concluído - Aguardando 6 horas ═══", "FIM");
                 cicloExecucao++;
@@ -305,6 +310,7 @@ namespace Tarefas
                     SqlCommand cmd = new SqlCommand(sql, connNuvem.conectar());
                     cmd.Parameters.AddWithValue("@CodCliente", codigoClienteObvaNo);
                     cmd.ExecuteNonQuery();
+                    connNuvem.desconectar();
 
                     AdicionarLog("Enviado informação da abertura do Tarefas!", "SUCESSO");
 
@@ -695,9 +701,9 @@ namespace Tarefas
                                 while (drPreco.Read())
                                 {
                                     precoTransferencia pt = new precoTransferencia();
-                                    float custo = float.Parse(drPreco["PrecoCusto"].ToString());
-                                    float preco = float.Parse(drPreco["PrecoVenda"].ToString());
-                                    float preco2 = float.Parse(drPreco["PrecoVendaPrazo"].ToString());
+                                    decimal custo = decimal.Parse(drPreco["PrecoCusto"].ToString());
+                                    decimal preco = decimal.Parse(drPreco["PrecoVenda"].ToString());
+                                    decimal preco2 = decimal.Parse(drPreco["PrecoVendaPrazo"].ToString());
 
                                     pt.codigo = drPreco["Codigo"].ToString();
                                     pt.codProduto = drPreco["CodProduto"].ToString();
@@ -977,7 +983,7 @@ namespace Tarefas
                 }
 
                 string connectionString =
-                    $"Data Source={servidor};Initial Catalog={banco};User ID=sa;Password=SQL_PASSWORD;Connection Timeout=300;";
+                    $"Data Source={servidor};Initial Catalog={banco};User ID=sa;Password={ini.IniReadValue("CONEXAO", "Senha")};Connection Timeout=300;";
 
                 connBackup = new SqlConnection(connectionString);
 
@@ -1087,8 +1093,8 @@ namespace Tarefas
                             {
                                 ftp.Uploud(
                                 "203.0.113.10:2121/BackupClientes",
-                                "ftpuser",
-                                "FTP_PASSWORD",
+                                ini.IniReadValue("BACKUP", "USUARIOFTP"),
+                                ini.IniReadValue("BACKUP", "SENHAFTP"),
                                 caminho);
 
                                 LogSucesso($"Backup enviado via FTP: {Path.GetFileName(caminho)}");
@@ -1321,391 +1327,398 @@ namespace Tarefas
                 {
                     AdicionarLog($"───── Ciclo de sincronização nuvem #{posicao + 1} ─────", "INFO");
 
-                    AdicionarLog("Buscando empresas ativas para sincronização...", "DB");
-                    List<CargaAFV.empresas> listandoEmpresas =
-                        new List<CargaAFV.empresas>();
-
-                    string sqlEmpresa = @"SELECT Codigo, Razao, Fantasia, CNPJ, Endereco, NomeReduzido 
-                                   FROM Empresa WHERE Inativo = 'N'";
-
-                    using (SqlConnection con = conexao.Nova())
-                    using (SqlCommand cmd = new SqlCommand(sqlEmpresa, con))
-                    using (SqlDataReader dr = cmd.ExecuteReader())
+                    try
                     {
-                        while (dr.Read())
-                        {
-                            listandoEmpresas.Add(new CargaAFV.empresas
-                            {
-                                codigo = dr["Codigo"].ToString(),
-                                Razao = dr["Razao"].ToString(),
-                                Fantasia = dr["Fantasia"].ToString(),
-                                Endereco = dr["Endereco"].ToString(),
-                                NomeReduzido = dr["NomeReduzido"].ToString(),
-                                CNPJ = dr["CNPJ"].ToString().Replace(".", "")
-                                       .Replace(",", "").Replace("-", "").Replace("/", "")
-                            });
-                        }
-                    }
-                    AdicionarLog($"{listandoEmpresas.Count} empresa(s) encontrada(s) para sincronização", "SUCESSO");
+                        AdicionarLog("Buscando empresas ativas para sincronização...", "DB");
+                        List<CargaAFV.empresas> listandoEmpresas =
+                            new List<CargaAFV.empresas>();
 
-                    foreach (CargaAFV.empresas emp in listandoEmpresas)
-                    {
-                        AdicionarLog($"═══ Processando empresa: {emp.NomeReduzido} ═══", "INICIO");
-                        string codigoEmpresa = emp.codigo;
-
-                        AdicionarLog($"Buscando vendas não enviadas (Empresa {codigoEmpresa})...", "DB");
-                        List<envioVendaC> listaVendasC = new List<envioVendaC>();
-
-                        string sqlVendas = @"
-                    SELECT Codigo, CodCliente, NomeCliente, TotalVenda, DataMovimento, DataHora, CodEmp
-                    FROM VendaC
-                    WHERE Status = 'F'
-                      AND DataMovimento >= DATEADD(MONTH, -3, CAST(GETDATE() AS DATE))
-                      AND CodEmp = @ce
-                      AND ISNULL(EnviadoServidor,'N') = 'N'";
+                        string sqlEmpresa = @"SELECT Codigo, Razao, Fantasia, CNPJ, Endereco, NomeReduzido 
+                                       FROM Empresa WHERE Inativo = 'N'";
 
                         using (SqlConnection con = conexao.Nova())
-                        using (SqlCommand cmd = new SqlCommand(sqlVendas, con))
-                        {
-                            cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
-
-                            using (SqlDataReader dr = cmd.ExecuteReader())
-                            {
-                                while (dr.Read())
-                                {
-                                    listaVendasC.Add(new envioVendaC
-                                    {
-                                        CodVenda = (int)dr["Codigo"],
-                                        CodCliente = (int)dr["CodCliente"],
-                                        NomeCliente = dr["NomeCliente"].ToString(),
-                                        TotalVenda = (decimal)dr["TotalVenda"],
-                                        DataMovimento = (DateTime)dr["DataMovimento"],
-                                        DataHoraVenda = (DateTime)dr["DataHora"],
-                                        CodEmp = (int)dr["CodEmp"],
-                                        CNPJ = emp.CNPJ
-                                    });
-                                }
-                            }
-                        }
-
-                        if (listaVendasC.Count > 0)
-                        {
-                            AdicionarLog($"{listaVendasC.Count} venda(s) para enviar", "INFO");
-
-                            foreach (envioVendaC venda in listaVendasC)
-                            {
-                                AdicionarLog($"Enviando venda #{venda.CodVenda} - Cliente: {venda.NomeCliente}", "API");
-
-                                VendaCRequest dataC = new VendaCRequest
-                                {
-                                    CodVenda = venda.CodVenda,
-                                    TotalVenda = venda.TotalVenda,
-                                    DataMovimento = venda.DataMovimento,
-                                    DataHoraVenda = venda.DataHoraVenda,
-                                    CodEmp = venda.CodEmp,
-                                    CNPJ = venda.CNPJ,
-                                    CodCliente = venda.CodCliente,
-                                    NomeCliente = venda.NomeCliente
-                                };
-
-                                bool enviouVenda = true;
-
-                                if (EnviarVendaNuvem(dataC))
-                                {
-                                    AdicionarLog($"Venda #{venda.CodVenda} enviada com sucesso", "SUCESSO");
-                                }
-                                else
-                                {
-                                    AdicionarLog($"Falha ao enviar venda #{venda.CodVenda}", "ERRO");
-                                    enviouVenda = false;
-                                }
-
-                                List<envioVendaD> listaItens = new List<envioVendaD>();
-
-                                string sqlItens = @"SELECT CodigoVendaC, CodProduto, NomeProduto, Quantidade, PrecoVenda,
-                                                Unidade, CodEmp, PrecoTotal, PrecoCusto, DescontoTotal
-                                         FROM VendaD WHERE CodigoVendaC = @cv";
-
-                                using (SqlConnection con = conexao.Nova())
-                                using (SqlCommand cmd = new SqlCommand(sqlItens, con))
-                                {
-                                    cmd.Parameters.AddWithValue("@cv", venda.CodVenda);
-
-                                    using (SqlDataReader dr = cmd.ExecuteReader())
-                                    {
-                                        while (dr.Read())
-                                        {
-                                            listaItens.Add(new envioVendaD
-                                            {
-                                                CodVendaC = (int)dr["CodigoVendaC"],
-                                                CodProduto = (int)dr["CodProduto"],
-                                                NomeProduto = dr["NomeProduto"].ToString(),
-                                                Quantidade = (decimal)dr["Quantidade"],
-                                                PrecoVenda = (decimal)dr["PrecoVenda"],
-                                                Unidade = dr["Unidade"].ToString(),
-                                                CodEmp = (int)dr["CodEmp"],
-                                                PrecoTotal = (decimal)dr["PrecoTotal"],
-                                                PrecoCusto = (decimal)dr["PrecoCusto"],
-                                                DescontoTotal = (decimal)dr["DescontoTotal"],
-                                                CNPJ = emp.CNPJ
-                                            });
-                                        }
-                                    }
-                                }
-
-                                bool enviouItens = true;
-                                if (listaItens.Count > 0)
-                                {
-                                    AdicionarLog($"Enviando {listaItens.Count} iten(s) da venda #{venda.CodVenda}", "API");
-
-                                    var requestItens = listaItens.Select(item => new VendaDRequest
-                                    {
-                                        CodVendaC = item.CodVendaC,
-                                        CodProduto = item.CodProduto,
-                                        NomeProduto = item.NomeProduto,
-                                        Quantidade = item.Quantidade,
-                                        PrecoVenda = item.PrecoVenda,
-                                        Unidade = item.Unidade,
-                                        CodEmp = item.CodEmp,
-                                        PrecoTotal = item.PrecoTotal,
-                                        PrecoCusto = item.PrecoCusto,
-                                        DescontoTotal = item.DescontoTotal,
-                                        CNPJ = item.CNPJ
-                                    }).ToList();
-
-                                    if (EnviarItensVendaNuvem(requestItens))
-                                        AdicionarLog($"Itens enviados com sucesso", "SUCESSO");
-                                    else
-                                    {
-                                        enviouItens = false;
-                                        AdicionarLog($"Falha ao enviar itens", "ERRO");
-                                    }
-                                }
-                                List<envioContaReceber> listaReceber = new List<envioContaReceber>();
-
-                                string sqlReceber = @"SELECT CodVendaC, CodCliente, NomeCliente, Valor, DataMovimento, 
-                                            DataVencimento, TipoPagamento, CodEmp
-                                     FROM ContaReceber 
-                                     WHERE CodVendaC = @cv";
-
-                                using (SqlConnection con = conexao.Nova())
-                                using (SqlCommand cmd = new SqlCommand(sqlReceber, con))
-                                {
-                                    cmd.Parameters.AddWithValue("@cv", venda.CodVenda);
-
-                                    using (SqlDataReader dr = cmd.ExecuteReader())
-                                    {
-                                        while (dr.Read())
-                                        {
-                                            listaReceber.Add(new envioContaReceber
-                                            {
-                                                CodVendaC = (int)dr["CodVendaC"],
-                                                CodCliente = (int)dr["CodCliente"],
-                                                NomeCliente = dr["NomeCliente"].ToString(),
-                                                Valor = (decimal)dr["Valor"],
-                                                DataMovimento = (DateTime)dr["DataMovimento"],
-                                                DataVencimento = (DateTime)dr["DataVencimento"],
-                                                TipoPagamento = dr["TipoPagamento"].ToString(),
-                                                CodEmp = (int)dr["CodEmp"],
-                                                CNPJ = emp.CNPJ
-                                            });
-                                        }
-                                    }
-                                }
-
-                                bool enviouReceber = false;
-
-                                if (listaReceber.Count > 0)
-                                {
-                                    AdicionarLog($"Enviando {listaReceber.Count} conta(s) a receber", "API");
-
-                                    var requestRecebimentos = listaReceber.Select(c => new ContaReceberRequest
-                                    {
-                                        CodVendaC = c.CodVendaC,
-                                        CodCliente = c.CodCliente,
-                                        NomeCliente = c.NomeCliente,
-                                        Valor = c.Valor,
-                                        DataMovimento = c.DataMovimento,
-                                        DataVencimento = c.DataVencimento,
-                                        TipoPagamento = c.TipoPagamento,
-                                        CodEmp = c.CodEmp,
-                                        CNPJ = c.CNPJ
-                                    }).ToList();
-
-                                    enviouReceber = EnviarContaReceberNuvem(requestRecebimentos);
-
-                                    if (enviouReceber)
-                                        AdicionarLog($"Contas a receber enviadas", "SUCESSO");
-                                    else
-                                        AdicionarLog($"Falha ao enviar contas a receber", "ERRO");
-                                }
-                                else
-                                {
-                                    AdicionarLog(
-                                        $"Venda #{venda.CodVenda} sem conta(s) a receber. Venda não será marcada como enviada.",
-                                        "ERRO");
-                                }
-
-                                if (enviouVenda && enviouItens && enviouReceber)
-                                {
-                                    using (SqlConnection con = conexao.Nova())
-                                    using (SqlCommand cmd = new SqlCommand(
-                                        "UPDATE VendaC SET EnviadoServidor = 'S' WHERE Codigo = @cod AND CodEmp = @codEmp",
-                                        con))
-                                    {
-                                        cmd.Parameters.AddWithValue("@cod", venda.CodVenda);
-                                        cmd.Parameters.AddWithValue("@codEmp", venda.CodEmp);
-                                        cmd.ExecuteNonQuery();
-                                    }
-
-                                    AdicionarLog($"Venda #{venda.CodVenda} enviada completamente",
-                                        "SUCESSO");
-                                }
-                                else
-                                {
-                                    AdicionarLog(
-                                        $"Venda #{venda.CodVenda} não foi marcada como enviada porque faltou venda, itens ou receber",
-                                        "ERRO");
-                                }
-                            }
-                        }
-                        else
-                        {
-                            AdicionarLog($"Nenhuma venda pendente para empresa {emp.NomeReduzido}", "INFO");
-                        }
-
-                        AdicionarLog($"Sincronizando clientes (Empresa {codigoEmpresa})...", "API");
-                        List<clientesNuvem> listaClientes = new List<clientesNuvem>();
-
-                        string sqlClientes =
-                            "SELECT Codigo, Nome, ISNULL(Telefone,'') Telefone, ISNULL(Celular,'') Celular FROM Cliente WHERE Inativo='N'";
-
-                        using (SqlConnection con = conexao.Nova())
-                        using (SqlCommand cmd = new SqlCommand(sqlClientes, con))
+                        using (SqlCommand cmd = new SqlCommand(sqlEmpresa, con))
                         using (SqlDataReader dr = cmd.ExecuteReader())
                         {
                             while (dr.Read())
                             {
-                                listaClientes.Add(new clientesNuvem
+                                listandoEmpresas.Add(new CargaAFV.empresas
                                 {
-                                    Codigo = (int)dr["Codigo"],
-                                    Nome = dr["Nome"].ToString(),
-                                    Telefone = dr["Telefone"].ToString(),
-                                    Celular = dr["Celular"].ToString(),
-                                    CNPJ = emp.CNPJ
+                                    codigo = dr["Codigo"].ToString(),
+                                    Razao = dr["Razao"].ToString(),
+                                    Fantasia = dr["Fantasia"].ToString(),
+                                    Endereco = dr["Endereco"].ToString(),
+                                    NomeReduzido = dr["NomeReduzido"].ToString(),
+                                    CNPJ = dr["CNPJ"].ToString().Replace(".", "")
+                                           .Replace(",", "").Replace("-", "").Replace("/", "")
                                 });
                             }
                         }
+                        AdicionarLog($"{listandoEmpresas.Count} empresa(s) encontrada(s) para sincronização", "SUCESSO");
 
-                        if (listaClientes.Count > 0)
+                        foreach (CargaAFV.empresas emp in listandoEmpresas)
                         {
-                            if (EnviarClientesNuvem(listaClientes))
-                                AdicionarLog($"{listaClientes.Count} clientes sincronizados", "SUCESSO");
+                            AdicionarLog($"═══ Processando empresa: {emp.NomeReduzido} ═══", "INICIO");
+                            string codigoEmpresa = emp.codigo;
+
+                            AdicionarLog($"Buscando vendas não enviadas (Empresa {codigoEmpresa})...", "DB");
+                            List<envioVendaC> listaVendasC = new List<envioVendaC>();
+
+                            string sqlVendas = @"
+                        SELECT Codigo, CodCliente, NomeCliente, TotalVenda, DataMovimento, DataHora, CodEmp
+                        FROM VendaC
+                        WHERE Status = 'F'
+                          AND DataMovimento >= DATEADD(MONTH, -3, CAST(GETDATE() AS DATE))
+                          AND CodEmp = @ce
+                          AND ISNULL(EnviadoServidor,'N') = 'N'";
+
+                            using (SqlConnection con = conexao.Nova())
+                            using (SqlCommand cmd = new SqlCommand(sqlVendas, con))
+                            {
+                                cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
+
+                                using (SqlDataReader dr = cmd.ExecuteReader())
+                                {
+                                    while (dr.Read())
+                                    {
+                                        listaVendasC.Add(new envioVendaC
+                                        {
+                                            CodVenda = (int)dr["Codigo"],
+                                            CodCliente = (int)dr["CodCliente"],
+                                            NomeCliente = dr["NomeCliente"].ToString(),
+                                            TotalVenda = (decimal)dr["TotalVenda"],
+                                            DataMovimento = (DateTime)dr["DataMovimento"],
+                                            DataHoraVenda = (DateTime)dr["DataHora"],
+                                            CodEmp = (int)dr["CodEmp"],
+                                            CNPJ = emp.CNPJ
+                                        });
+                                    }
+                                }
+                            }
+
+                            if (listaVendasC.Count > 0)
+                            {
+                                AdicionarLog($"{listaVendasC.Count} venda(s) para enviar", "INFO");
+
+                                foreach (envioVendaC venda in listaVendasC)
+                                {
+                                    AdicionarLog($"Enviando venda #{venda.CodVenda} - Cliente: {venda.NomeCliente}", "API");
+
+                                    VendaCRequest dataC = new VendaCRequest
+                                    {
+                                        CodVenda = venda.CodVenda,
+                                        TotalVenda = venda.TotalVenda,
+                                        DataMovimento = venda.DataMovimento,
+                                        DataHoraVenda = venda.DataHoraVenda,
+                                        CodEmp = venda.CodEmp,
+                                        CNPJ = venda.CNPJ,
+                                        CodCliente = venda.CodCliente,
+                                        NomeCliente = venda.NomeCliente
+                                    };
+
+                                    bool enviouVenda = true;
+
+                                    if (EnviarVendaNuvem(dataC))
+                                    {
+                                        AdicionarLog($"Venda #{venda.CodVenda} enviada com sucesso", "SUCESSO");
+                                    }
+                                    else
+                                    {
+                                        AdicionarLog($"Falha ao enviar venda #{venda.CodVenda}", "ERRO");
+                                        enviouVenda = false;
+                                    }
+
+                                    List<envioVendaD> listaItens = new List<envioVendaD>();
+
+                                    string sqlItens = @"SELECT CodigoVendaC, CodProduto, NomeProduto, Quantidade, PrecoVenda,
+                                                    Unidade, CodEmp, PrecoTotal, PrecoCusto, DescontoTotal
+                                             FROM VendaD WHERE CodigoVendaC = @cv";
+
+                                    using (SqlConnection con = conexao.Nova())
+                                    using (SqlCommand cmd = new SqlCommand(sqlItens, con))
+                                    {
+                                        cmd.Parameters.AddWithValue("@cv", venda.CodVenda);
+
+                                        using (SqlDataReader dr = cmd.ExecuteReader())
+                                        {
+                                            while (dr.Read())
+                                            {
+                                                listaItens.Add(new envioVendaD
+                                                {
+                                                    CodVendaC = (int)dr["CodigoVendaC"],
+                                                    CodProduto = (int)dr["CodProduto"],
+                                                    NomeProduto = dr["NomeProduto"].ToString(),
+                                                    Quantidade = (decimal)dr["Quantidade"],
+                                                    PrecoVenda = (decimal)dr["PrecoVenda"],
+                                                    Unidade = dr["Unidade"].ToString(),
+                                                    CodEmp = (int)dr["CodEmp"],
+                                                    PrecoTotal = (decimal)dr["PrecoTotal"],
+                                                    PrecoCusto = (decimal)dr["PrecoCusto"],
+                                                    DescontoTotal = (decimal)dr["DescontoTotal"],
+                                                    CNPJ = emp.CNPJ
+                                                });
+                                            }
+                                        }
+                                    }
+
+                                    bool enviouItens = true;
+                                    if (listaItens.Count > 0)
+                                    {
+                                        AdicionarLog($"Enviando {listaItens.Count} iten(s) da venda #{venda.CodVenda}", "API");
+
+                                        var requestItens = listaItens.Select(item => new VendaDRequest
+                                        {
+                                            CodVendaC = item.CodVendaC,
+                                            CodProduto = item.CodProduto,
+                                            NomeProduto = item.NomeProduto,
+                                            Quantidade = item.Quantidade,
+                                            PrecoVenda = item.PrecoVenda,
+                                            Unidade = item.Unidade,
+                                            CodEmp = item.CodEmp,
+                                            PrecoTotal = item.PrecoTotal,
+                                            PrecoCusto = item.PrecoCusto,
+                                            DescontoTotal = item.DescontoTotal,
+                                            CNPJ = item.CNPJ
+                                        }).ToList();
+
+                                        if (EnviarItensVendaNuvem(requestItens))
+                                            AdicionarLog($"Itens enviados com sucesso", "SUCESSO");
+                                        else
+                                        {
+                                            enviouItens = false;
+                                            AdicionarLog($"Falha ao enviar itens", "ERRO");
+                                        }
+                                    }
+                                    List<envioContaReceber> listaReceber = new List<envioContaReceber>();
+
+                                    string sqlReceber = @"SELECT CodVendaC, CodCliente, NomeCliente, Valor, DataMovimento, 
+                                                DataVencimento, TipoPagamento, CodEmp
+                                         FROM ContaReceber 
+                                         WHERE CodVendaC = @cv";
+
+                                    using (SqlConnection con = conexao.Nova())
+                                    using (SqlCommand cmd = new SqlCommand(sqlReceber, con))
+                                    {
+                                        cmd.Parameters.AddWithValue("@cv", venda.CodVenda);
+
+                                        using (SqlDataReader dr = cmd.ExecuteReader())
+                                        {
+                                            while (dr.Read())
+                                            {
+                                                listaReceber.Add(new envioContaReceber
+                                                {
+                                                    CodVendaC = (int)dr["CodVendaC"],
+                                                    CodCliente = (int)dr["CodCliente"],
+                                                    NomeCliente = dr["NomeCliente"].ToString(),
+                                                    Valor = (decimal)dr["Valor"],
+                                                    DataMovimento = (DateTime)dr["DataMovimento"],
+                                                    DataVencimento = (DateTime)dr["DataVencimento"],
+                                                    TipoPagamento = dr["TipoPagamento"].ToString(),
+                                                    CodEmp = (int)dr["CodEmp"],
+                                                    CNPJ = emp.CNPJ
+                                                });
+                                            }
+                                        }
+                                    }
+
+                                    bool enviouReceber = false;
+
+                                    if (listaReceber.Count > 0)
+                                    {
+                                        AdicionarLog($"Enviando {listaReceber.Count} conta(s) a receber", "API");
+
+                                        var requestRecebimentos = listaReceber.Select(c => new ContaReceberRequest
+                                        {
+                                            CodVendaC = c.CodVendaC,
+                                            CodCliente = c.CodCliente,
+                                            NomeCliente = c.NomeCliente,
+                                            Valor = c.Valor,
+                                            DataMovimento = c.DataMovimento,
+                                            DataVencimento = c.DataVencimento,
+                                            TipoPagamento = c.TipoPagamento,
+                                            CodEmp = c.CodEmp,
+                                            CNPJ = c.CNPJ
+                                        }).ToList();
+
+                                        enviouReceber = EnviarContaReceberNuvem(requestRecebimentos);
+
+                                        if (enviouReceber)
+                                            AdicionarLog($"Contas a receber enviadas", "SUCESSO");
+                                        else
+                                            AdicionarLog($"Falha ao enviar contas a receber", "ERRO");
+                                    }
+                                    else
+                                    {
+                                        AdicionarLog(
+                                            $"Venda #{venda.CodVenda} sem conta(s) a receber. Venda não será marcada como enviada.",
+                                            "ERRO");
+                                    }
+
+                                    if (enviouVenda && enviouItens && enviouReceber)
+                                    {
+                                        using (SqlConnection con = conexao.Nova())
+                                        using (SqlCommand cmd = new SqlCommand(
+                                            "UPDATE VendaC SET EnviadoServidor = 'S' WHERE Codigo = @cod AND CodEmp = @codEmp",
+                                            con))
+                                        {
+                                            cmd.Parameters.AddWithValue("@cod", venda.CodVenda);
+                                            cmd.Parameters.AddWithValue("@codEmp", venda.CodEmp);
+                                            cmd.ExecuteNonQuery();
+                                        }
+
+                                        AdicionarLog($"Venda #{venda.CodVenda} enviada completamente",
+                                            "SUCESSO");
+                                    }
+                                    else
+                                    {
+                                        AdicionarLog(
+                                            $"Venda #{venda.CodVenda} não foi marcada como enviada porque faltou venda, itens ou receber",
+                                            "ERRO");
+                                    }
+                                }
+                            }
                             else
-                                AdicionarLog($"Falha ao sincronizar clientes", "ERRO");
-                        }
+                            {
+                                AdicionarLog($"Nenhuma venda pendente para empresa {emp.NomeReduzido}", "INFO");
+                            }
 
-                        AdicionarLog($"Sincronizando produtos (Empresa {codigoEmpresa})...", "API");
-                        List<produtosNuvem> listaProdutos = new List<produtosNuvem>();
+                            AdicionarLog($"Sincronizando clientes (Empresa {codigoEmpresa})...", "API");
+                            List<clientesNuvem> listaClientes = new List<clientesNuvem>();
 
-                        string sqlProdutos = @"
-                    SELECT prd.Codigo, prd.Descricao,
-                           ISNULL(pre.PrecoCusto,0) PrecoCusto,
-                           ISNULL(pre.PrecoVenda,0) PrecoVenda,
-                           ISNULL(est.EstoqueAtual,0) EstoqueAtual,
-                           ISNULL(est.EstoqueMinimo,0) EstoqueMinimo
-                    FROM Produto prd
-                    JOIN ProdutoPreco pre ON prd.Codigo = pre.CodProduto
-                    JOIN ProdutoEstoque est ON est.CodProduto = prd.Codigo
-                    WHERE pre.CodEmp = @ce
-                      AND est.CodEmp = @ce
-                      AND prd.Ativo = 'S'";
+                            string sqlClientes =
+                                "SELECT Codigo, Nome, ISNULL(Telefone,'') Telefone, ISNULL(Celular,'') Celular FROM Cliente WHERE Inativo='N'";
 
-                        using (SqlConnection con = conexao.Nova())
-                        using (SqlCommand cmd = new SqlCommand(sqlProdutos, con))
-                        {
-                            cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
-
+                            using (SqlConnection con = conexao.Nova())
+                            using (SqlCommand cmd = new SqlCommand(sqlClientes, con))
                             using (SqlDataReader dr = cmd.ExecuteReader())
                             {
                                 while (dr.Read())
                                 {
-                                    listaProdutos.Add(new produtosNuvem
+                                    listaClientes.Add(new clientesNuvem
                                     {
                                         Codigo = (int)dr["Codigo"],
-                                        Descricao = dr["Descricao"].ToString(),
-                                        PrecoCusto = (decimal)dr["PrecoCusto"],
-                                        PrecoVenda = (decimal)dr["PrecoVenda"],
-                                        EstoqueAtual = (decimal)dr["EstoqueAtual"],
-                                        EstoqueMinimo = (decimal)dr["EstoqueMinimo"],
+                                        Nome = dr["Nome"].ToString(),
+                                        Telefone = dr["Telefone"].ToString(),
+                                        Celular = dr["Celular"].ToString(),
                                         CNPJ = emp.CNPJ
                                     });
                                 }
                             }
-                        }
 
-                        if (listaProdutos.Count > 0)
-                        {
-                            if (EnviarProdutosNuvem(listaProdutos))
-                                AdicionarLog($"{listaProdutos.Count} produtos sincronizados", "SUCESSO");
-                            else
-                                AdicionarLog($"Falha ao sincronizar produtos", "ERRO");
-                        }
-
-                        AdicionarLog($"Processando vendas canceladas (Empresa {codigoEmpresa})...", "DB");
-                        List<vendasCanceladasNuvem> listaVendasCanceladas = new List<vendasCanceladasNuvem>();
-
-                        string sqlVendasCchaques = @"SELECT CodVendaC 
-                                     FROM VendaCancelamentoC 
-                                     WHERE CodEmp = @ce AND EnviadoServidor IS NULL";
-
-                        using (SqlConnection con = conexao.Nova())
-                        using (SqlCommand cmd = new SqlCommand(sqlVendasCchaques, con))
-                        {
-                            cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
-                            using (SqlDataReader dr = cmd.ExecuteReader())
+                            if (listaClientes.Count > 0)
                             {
-                                while (dr.Read())
-                                {
-                                    listaVendasCanceladas.Add(new vendasCanceladasNuvem
-                                    {
-                                        Codigo = (int)dr["CodVendaC"],
-                                        CNPJ = emp.CNPJ
-                                    });
-                                }
-                            }
-                        }
-
-                        if (listaVendasCanceladas.Count > 0)
-                        {
-                            AdicionarLog($"{listaVendasCanceladas.Count} venda(s) cancelada(s) para remover", "INFO");
-
-                            foreach (var vendaCancelada in listaVendasCanceladas)
-                            {
-                                if (RemoverVendaAFV(vendaCancelada.CNPJ, vendaCancelada.Codigo.ToString()))
-                                {
-                                    using (SqlConnection con = conexao.Nova())
-                                    using (SqlCommand cmd = new SqlCommand(
-                                        "UPDATE VendaCancelamentoC SET EnviadoServidor = 'S' WHERE CodVendaC = @cod",
-                                        con))
-                                    {
-                                        cmd.Parameters.AddWithValue("@cod", vendaCancelada.Codigo);
-                                        cmd.ExecuteNonQuery();
-                                    }
-                                    AdicionarLog($"Venda cancelada #{vendaCancelada.Codigo} removida", "SUCESSO");
-                                }
+                                if (EnviarClientesNuvem(listaClientes))
+                                    AdicionarLog($"{listaClientes.Count} clientes sincronizados", "SUCESSO");
                                 else
+                                    AdicionarLog($"Falha ao sincronizar clientes", "ERRO");
+                            }
+
+                            AdicionarLog($"Sincronizando produtos (Empresa {codigoEmpresa})...", "API");
+                            List<produtosNuvem> listaProdutos = new List<produtosNuvem>();
+
+                            string sqlProdutos = @"
+                        SELECT prd.Codigo, prd.Descricao,
+                               ISNULL(pre.PrecoCusto,0) PrecoCusto,
+                               ISNULL(pre.PrecoVenda,0) PrecoVenda,
+                               ISNULL(est.EstoqueAtual,0) EstoqueAtual,
+                               ISNULL(est.EstoqueMinimo,0) EstoqueMinimo
+                        FROM Produto prd
+                        JOIN ProdutoPreco pre ON prd.Codigo = pre.CodProduto
+                        JOIN ProdutoEstoque est ON est.CodProduto = prd.Codigo
+                        WHERE pre.CodEmp = @ce
+                          AND est.CodEmp = @ce
+                          AND prd.Ativo = 'S'";
+
+                            using (SqlConnection con = conexao.Nova())
+                            using (SqlCommand cmd = new SqlCommand(sqlProdutos, con))
+                            {
+                                cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
+
+                                using (SqlDataReader dr = cmd.ExecuteReader())
                                 {
-                                    AdicionarLog($"Falha ao remover venda cancelada #{vendaCancelada.Codigo}", "ERRO");
+                                    while (dr.Read())
+                                    {
+                                        listaProdutos.Add(new produtosNuvem
+                                        {
+                                            Codigo = (int)dr["Codigo"],
+                                            Descricao = dr["Descricao"].ToString(),
+                                            PrecoCusto = (decimal)dr["PrecoCusto"],
+                                            PrecoVenda = (decimal)dr["PrecoVenda"],
+                                            EstoqueAtual = (decimal)dr["EstoqueAtual"],
+                                            EstoqueMinimo = (decimal)dr["EstoqueMinimo"],
+                                            CNPJ = emp.CNPJ
+                                        });
+                                    }
                                 }
                             }
-                        }
-                        else
-                        {
-                            AdicionarLog("Nenhuma venda cancelada pendente", "INFO");
-                        }
 
-                        AdicionarLog($"═══ Empresa {emp.NomeReduzido} processada ═══", "FIM");
+                            if (listaProdutos.Count > 0)
+                            {
+                                if (EnviarProdutosNuvem(listaProdutos))
+                                    AdicionarLog($"{listaProdutos.Count} produtos sincronizados", "SUCESSO");
+                                else
+                                    AdicionarLog($"Falha ao sincronizar produtos", "ERRO");
+                            }
+
+                            AdicionarLog($"Processando vendas canceladas (Empresa {codigoEmpresa})...", "DB");
+                            List<vendasCanceladasNuvem> listaVendasCanceladas = new List<vendasCanceladasNuvem>();
+
+                            string sqlVendasCchaques = @"SELECT CodVendaC 
+                                         FROM VendaCancelamentoC 
+                                         WHERE CodEmp = @ce AND EnviadoServidor IS NULL";
+
+                            using (SqlConnection con = conexao.Nova())
+                            using (SqlCommand cmd = new SqlCommand(sqlVendasCchaques, con))
+                            {
+                                cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
+                                using (SqlDataReader dr = cmd.ExecuteReader())
+                                {
+                                    while (dr.Read())
+                                    {
+                                        listaVendasCanceladas.Add(new vendasCanceladasNuvem
+                                        {
+                                            Codigo = (int)dr["CodVendaC"],
+                                            CNPJ = emp.CNPJ
+                                        });
+                                    }
+                                }
+                            }
+
+                            if (listaVendasCanceladas.Count > 0)
+                            {
+                                AdicionarLog($"{listaVendasCanceladas.Count} venda(s) cancelada(s) para remover", "INFO");
+
+                                foreach (var vendaCancelada in listaVendasCanceladas)
+                                {
+                                    if (RemoverVendaAFV(vendaCancelada.CNPJ, vendaCancelada.Codigo.ToString()))
+                                    {
+                                        using (SqlConnection con = conexao.Nova())
+                                        using (SqlCommand cmd = new SqlCommand(
+                                            "UPDATE VendaCancelamentoC SET EnviadoServidor = 'S' WHERE CodVendaC = @cod",
+                                            con))
+                                        {
+                                            cmd.Parameters.AddWithValue("@cod", vendaCancelada.Codigo);
+                                            cmd.ExecuteNonQuery();
+                                        }
+                                        AdicionarLog($"Venda cancelada #{vendaCancelada.Codigo} removida", "SUCESSO");
+                                    }
+                                    else
+                                    {
+                                        AdicionarLog($"Falha ao remover venda cancelada #{vendaCancelada.Codigo}", "ERRO");
+                                    }
+                                }
+                            }
+                            else
+                            {
+                                AdicionarLog("Nenhuma venda cancelada pendente", "INFO");
+                            }
+
+                            AdicionarLog($"═══ Empresa {emp.NomeReduzido} processada ═══", "FIM");
+                        }
+                    }
+                    catch (Exception erro)
+                    {
+                        AdicionarLog("Erro na sincronização nuvem: " + erro.Message, "ERRO");
                     }
 
                     AdicionarLog($"───── Ciclo #{posicao + 1} concluído - Aguardando 30s ─────", "FIM");
@@ -1726,8 +1739,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -1755,8 +1766,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -1802,8 +1811,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -1847,8 +1854,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -1884,8 +1889,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -1920,8 +1923,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -1980,8 +1981,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -2112,468 +2111,495 @@ namespace Tarefas
 
                     foreach (CargaAFV.empresas empresa in listaEmpresas)
                     {
-                        listaProdutosAFV.Clear();
-
-                        AdicionarLog(
-                            $"═══ Processando vendas AFV - Empresa: {empresa.NomeReduzido} " +
-                            $"(CNPJ: {empresa.CNPJ}) ═══",
-                            "INICIO");
-
-                        // ==========================================
-                        // BUSCAR PRÓXIMA VENDA
-                        // ==========================================
-                        string codigoVenda = "";
-                        string codCliente = "";
-                        decimal totalVenda = 0;
-                        string observacaoVenda = "";
-                        string dataMovimento = "";
-                        string dataHoraMovimento = "";
-                        string codigoVendedor = "";
-                        string codigoEmpresa = "";
-                        string usuarioVenda = "";
-
-                        AdicionarLog(
-                            $"Buscando próxima venda AFV pendente (CNPJ: {empresa.CNPJ})...",
-                            "API");
-
-                        var resultadoVenda = BuscarProximaVendaAFV(
-                            empresa.CNPJ,
-                            out codigoVenda,
-                            out codCliente,
-                            out totalVenda,
-                            out observacaoVenda,
-                            out dataHoraMovimento,
-                            out dataMovimento,
-                            out codigoVendedor,
-                            out codigoEmpresa,
-                            out usuarioVenda
-                        );
-
-                        if (!resultadoVenda || string.IsNullOrEmpty(codigoVenda))
+                        try
                         {
-                            AdicionarLog(
-                                $"Nenhuma venda AFV pendente para empresa {empresa.NomeReduzido}",
-                                "INFO");
-
-                            continue;
-                        }
-
-                        AdicionarLog(
-                            $"Venda AFV encontrada: #{codigoVenda} - " +
-                            $"Cliente: {codCliente} - " +
-                            $"Total: R$ {totalVenda:N2}",
-                            "SUCESSO");
-
-                        // ==========================================
-                        // BUSCAR CLIENTE
-                        // ==========================================
-                        AdicionarLog(
-                            $"Buscando dados do cliente {codCliente}...",
-                            "DB");
-
-                        string nomeCliente = "";
-                        string cpfCliente = "";
-                        string rgCliente = "";
-                        string enderecoCliente = "";
-                        string bairroCliente = "";
-                        string numeroCliente = "";
-                        string cidadeCliente = "";
-                        string telefoneCliente = "";
-
-                        string sqlCliente = @"
-                    SELECT Nome, Cpf, Rg, Endereco, Bairro, NumeroEndereco, NomeCidade, Telefone 
-                    FROM Cliente WHERE Codigo = @Codigo";
-
-                        using (SqlConnection con = conexao.Nova())
-                        using (SqlCommand cmd = new SqlCommand(sqlCliente, con))
-                        {
-                            cmd.Parameters.AddWithValue("@Codigo", codCliente);
-
-                            using (SqlDataReader dr = cmd.ExecuteReader())
-                            {
-                                if (dr.Read())
-                                {
-                                    nomeCliente = dr["Nome"].ToString();
-                                    cpfCliente = dr["Cpf"].ToString();
-                                    rgCliente = dr["RG"].ToString();
-                                    enderecoCliente = dr["Endereco"].ToString();
-                                    bairroCliente = dr["Bairro"].ToString();
-                                    numeroCliente = dr["NumeroEndereco"].ToString();
-                                    cidadeCliente = dr["NomeCidade"].ToString();
-                                    telefoneCliente = dr["Telefone"].ToString();
-
-                                    AdicionarLog(
-                                        $"Cliente encontrado: {nomeCliente}",
-                                        "SUCESSO");
-                                }
-                                else
-                                {
-                                    AdicionarLog(
-                                        $"Cliente {codCliente} não encontrado no banco",
-                                        "AVISO");
-                                }
-                            }
-                        }
-
-                        System.Threading.Thread.Sleep(3000);
-
-                        // ==========================================
-                        // BUSCAR ITENS DA VENDA
-                        // ==========================================
-                        AdicionarLog(
-                            $"Buscando itens da venda AFV #{codigoVenda}...",
-                            "API");
-
-                        var itens = BuscarItensVendaAFV(
-                            codigoVenda,
-                            empresa.CNPJ
-                        );
-
-                        if (itens.Count > 0)
-                        {
-                            AdicionarLog(
-                                $"{itens.Count} iten(s) encontrado(s)",
-                                "SUCESSO");
-
-                            foreach (var item in itens)
-                            {
-                                listaProdutosAFV.Add(
-                                    new Tarefas.Menu.produtosAFV
-                                    {
-                                        codigoProduto = item.CodProduto,
-                                        nomeProduto = item.NomeProduto,
-                                        quantidade = item.Quantidade.ToString("N2"),
-                                        precoUnitario = item.PrecoUnitario.ToString("N2"),
-                                        precoTotal = item.PrecoTotal.ToString("N2")
-                                    });
-                            }
-                        }
-                        else
-                        {
-                            AdicionarLog(
-                                $"Nenhum item encontrado para venda #{codigoVenda}",
-                                "AVISO");
-                        }
-
-                        // ==========================================
-                        // BUSCAR CONTA A RECEBER
-                        // ==========================================
-                        AdicionarLog(
-                            $"Buscando contas a receber da venda AFV #{codigoVenda}...",
-                            "API");
-
-                        var contasReceber = BuscarContasReceberAFV(
-                            codigoVenda,
-                            empresa.CNPJ
-                        );
-
-                        if (contasReceber.Count > 0)
-                            AdicionarLog(
-                                $"{contasReceber.Count} conta(s) a receber encontrada(s)",
-                                "SUCESSO");
-
-
-                        string buscaIntegracao = pd.buscaParametroDinamicoThreadSafe(
-                            "INTEGRA_VENDA_AUTOMATICAMENTE_COMERCIAL",
-                            int.Parse(codigoEmpresa),
-                            "INTEGRACAO",
-                            "AUTOMÁTICO AFV → COMERCIAL",
-                            "N");
-
-
-                        if (buscaIntegracao == "N")
-                        {
-                            AdicionarLog(
-                                $"Integrando venda #{codigoVenda} no modo COMMERCIAL (antigo)...",
-                                "INFO");
-
-                            venda.insereVendaIntegracaoC(
-                                "AFV",
-                                codigoVenda,
-                                dataHoraMovimento,
-                                totalVenda.ToString("N2"),
-                                "0",
-                                totalVenda.ToString("N2"),
-                                codigoVenda,
-                                "",
-                                nomeCliente,
-                                cpfCliente,
-                                telefoneCliente,
-                                "P",
-                                enderecoCliente,
-                                "",
-                                bairroCliente,
-                                cidadeCliente,
-                                "",
-                                "",
-                                "",
-                                "",
-                                DateTime.Now.ToShortDateString(),
-                                observacaoVenda,
-                                codCliente,
-                                1,
-                                codigoVendedor);
-
-                            string ultcodigointegracao =
-                                buscaCodigoVendaIntegracaoC();
-
-                            foreach (var item in listaProdutosAFV)
-                            {
-                                venda.insereVendaIntegracaoD(
-                                    "AFV",
-                                    codigoVenda,
-                                    item.codigoProduto,
-                                    item.nomeProduto,
-                                    item.precoUnitario,
-                                    item.quantidade,
-                                    item.precoTotal,
-                                    "",
-                                    "",
-                                    item.codigoProduto);
-                            }
-
-                            venda.insereVendaIntegracaoPagamento(
-                                "AFV",
-                                codigoVenda,
-                                "DINHEIRO",
-                                totalVenda.ToString("N2"),
-                                "N",
-                                "",
-                                1,
-                                "0,00");
+                            listaProdutosAFV.Clear();
 
                             AdicionarLog(
-                                $"Venda #{codigoVenda} integrada no COMMERCIAL",
-                                "SUCESSO");
-                        }
-                        else
-                        {
+                                $"═══ Processando vendas AFV - Empresa: {empresa.NomeReduzido} " +
+                                $"(CNPJ: {empresa.CNPJ}) ═══",
+                                "INICIO");
+
+                            // ==========================================
+                            // BUSCAR PRÓXIMA VENDA
+                            // ==========================================
+                            string codigoVenda = "";
+                            string codCliente = "";
+                            decimal totalVenda = 0;
+                            string observacaoVenda = "";
+                            string dataMovimento = "";
+                            string dataHoraMovimento = "";
+                            string codigoVendedor = "";
+                            string codigoEmpresa = "";
+                            string usuarioVenda = "";
+
                             AdicionarLog(
-                                $"Integrando venda #{codigoVenda} no modo SERVIDOR (novo)...",
-                                "INFO");
+                                $"Buscando próxima venda AFV pendente (CNPJ: {empresa.CNPJ})...",
+                                "API");
 
-                            string valorRecebido =
-                                totalVenda.ToString("N2")
-                                .Replace(".", "")
-                                .Replace(',', '.');
+                            var resultadoVenda = BuscarProximaVendaAFV(
+                                empresa.CNPJ,
+                                out codigoVenda,
+                                out codCliente,
+                                out totalVenda,
+                                out observacaoVenda,
+                                out dataHoraMovimento,
+                                out dataMovimento,
+                                out codigoVendedor,
+                                out codigoEmpresa,
+                                out usuarioVenda
+                            );
 
-                            string codigoEVC =
-                                venda.insereVendaC(
-                                    codCliente,
-                                    campo.buscaCampoTabela(
-                                        "Nome",
-                                        "Cliente",
-                                        codCliente),
-                                    "",
-                                    valorRecebido,
-                                    valorRecebido,
-                                    "0",
-                                    codigoEmpresa,
-                                    usuarioVenda,
-                                    observacaoVenda,
-                                    "0",
-                                    "",
-                                    "P",
-                                    "1",
-                                    codigoVenda,
-                                    codigoVendedor);
-
-                            // ======================================
-                            // VALIDAÇÃO DO RETORNO DA VENDA
-                            // ======================================
-                            if (codigoEVC == "0")
+                            if (!resultadoVenda || string.IsNullOrEmpty(codigoVenda))
                             {
                                 AdicionarLog(
-                                    "Erro ao inserir VendaC - Código retornado: 0",
-                                    "ERRO");
+                                    $"Nenhuma venda AFV pendente para empresa {empresa.NomeReduzido}",
+                                    "INFO");
 
                                 continue;
                             }
 
                             AdicionarLog(
-                                $"VendaC inserida com código: {codigoEVC}",
+                                $"Venda AFV encontrada: #{codigoVenda} - " +
+                                $"Cliente: {codCliente} - " +
+                                $"Total: R$ {totalVenda:N2}",
                                 "SUCESSO");
 
-                            // ======================================
-                            // INSERIR ITENS
-                            // ======================================
+                            // ==========================================
+                            // BUSCAR CLIENTE
+                            // ==========================================
                             AdicionarLog(
-                                $"Inserindo {listaProdutosAFV.Count} iten(s) na VendaD...",
+                                $"Buscando dados do cliente {codCliente}...",
                                 "DB");
 
-                            foreach (var item in listaProdutosAFV)
+                            string nomeCliente = "";
+                            string cpfCliente = "";
+                            string rgCliente = "";
+                            string enderecoCliente = "";
+                            string bairroCliente = "";
+                            string numeroCliente = "";
+                            string cidadeCliente = "";
+                            string telefoneCliente = "";
+
+                            string sqlCliente = @"
+                        SELECT Nome, Cpf, Rg, Endereco, Bairro, NumeroEndereco, NomeCidade, Telefone 
+                        FROM Cliente WHERE Codigo = @Codigo";
+
+                            using (SqlConnection con = conexao.Nova())
+                            using (SqlCommand cmd = new SqlCommand(sqlCliente, con))
                             {
-                                string unidade = "";
-                                string precoCusto = "";
+                                cmd.Parameters.AddWithValue("@Codigo", codCliente);
 
-                                string sqlUnidade = @"
-                            SELECT Unidade, pre.PrecoCusto 
-                            FROM Produto prd 
-                            INNER JOIN ProdutoPreco pre ON pre.CodProduto = prd.Codigo 
-                            WHERE prd.Codigo = @prod AND pre.CodEmp = @emp";
-
-                                using (SqlConnection con = conexao.Nova())
-                                using (SqlCommand cmd = new SqlCommand(sqlUnidade, con))
+                                using (SqlDataReader dr = cmd.ExecuteReader())
                                 {
-                                    cmd.Parameters.AddWithValue("@prod", item.codigoProduto);
-                                    cmd.Parameters.AddWithValue("@emp", codigoEmpresa);
-
-                                    using (SqlDataReader dr = cmd.ExecuteReader())
+                                    if (dr.Read())
                                     {
-                                        if (dr.Read())
-                                        {
-                                            unidade = dr["Unidade"].ToString();
-                                            precoCusto =
-                                                float.Parse(dr["PrecoCusto"].ToString()).ToString("N2");
-                                        }
+                                        nomeCliente = dr["Nome"].ToString();
+                                        cpfCliente = dr["Cpf"].ToString();
+                                        rgCliente = dr["RG"].ToString();
+                                        enderecoCliente = dr["Endereco"].ToString();
+                                        bairroCliente = dr["Bairro"].ToString();
+                                        numeroCliente = dr["NumeroEndereco"].ToString();
+                                        cidadeCliente = dr["NomeCidade"].ToString();
+                                        telefoneCliente = dr["Telefone"].ToString();
+
+                                        AdicionarLog(
+                                            $"Cliente encontrado: {nomeCliente}",
+                                            "SUCESSO");
+                                    }
+                                    else
+                                    {
+                                        AdicionarLog(
+                                            $"Cliente {codCliente} não encontrado no banco",
+                                            "AVISO");
                                     }
                                 }
-
-                                venda.insereVendaD(
-                                    codigoEVC,
-                                    item.codigoProduto,
-                                    item.nomeProduto,
-                                    item.quantidade,
-                                    item.precoUnitario,
-                                    unidade,
-                                    (listaProdutosAFV.IndexOf(item) + 1).ToString(),
-                                    codigoEmpresa,
-                                    item.precoTotal,
-                                    precoCusto,
-                                    "0",
-                                    "",
-                                    "");
                             }
 
+                            System.Threading.Thread.Sleep(3000);
+
+                            // ==========================================
+                            // BUSCAR ITENS DA VENDA
+                            // ==========================================
                             AdicionarLog(
-                                "Itens inseridos com sucesso",
-                                "SUCESSO");
+                                $"Buscando itens da venda AFV #{codigoVenda}...",
+                                "API");
 
-                            // ======================================
-                            // INSERIR PAGAMENTOS
-                            // ======================================
-                            AdicionarLog(
-                                $"Inserindo {contasReceber.Count} pagamento(s)...",
-                                "DB");
+                            var itens = BuscarItensVendaAFV(
+                                codigoVenda,
+                                empresa.CNPJ
+                            );
 
-                            foreach (var receber in contasReceber)
-                            {
-                                venda.insereVendaPagamento(
-                                    codigoEVC,
-                                    receber.FormaPagamento,
-                                    receber.DataMovimento,
-                                    receber.DataVencimento,
-                                    receber.Valor.ToString("N2"),
-                                    receber.CodEmp,
-                                    receber.Usuario,
-                                    receber.CodCliente,
-                                    campo.buscaCampoTabela(
-                                        "Nome",
-                                        "Cliente",
-                                        receber.CodCliente.ToString()),
-                                    receber.Observacao);
-                            }
-
-                            AdicionarLog(
-                                "Pagamentos inseridos com sucesso",
-                                "SUCESSO");
-
-                            // ======================================
-                            // EMITIR NFE AUTOMÁTICA
-                            // ======================================
-                            string buscaEmitirNFC = pd.buscaParametroDinamicoThreadSafe(
-                                "EMITIR_NFE_AUTOMATICAMENTE_APOS_INTEGRACAO_VENDA",
-                                int.Parse(codigoEmpresa),
-                                "INTEGRACAO",
-                                "EMITIR NFE AUTO",
-                                "N");
-
-                            if (buscaEmitirNFC == "S")
+                            if (itens == null)
                             {
                                 AdicionarLog(
-                                    $"Emitindo NFe automática para venda {codigoEVC}...",
+                                    $"Falha ao buscar itens da venda AFV #{codigoVenda}",
+                                    "ERRO");
+
+                                continue;
+                            }
+
+                            if (itens.Count > 0)
+                            {
+                                AdicionarLog(
+                                    $"{itens.Count} iten(s) encontrado(s)",
+                                    "SUCESSO");
+
+                                foreach (var item in itens)
+                                {
+                                    listaProdutosAFV.Add(
+                                        new Tarefas.Menu.produtosAFV
+                                        {
+                                            codigoProduto = item.CodProduto,
+                                            nomeProduto = item.NomeProduto,
+                                            quantidade = item.Quantidade.ToString("N2"),
+                                            precoUnitario = item.PrecoUnitario.ToString("N2"),
+                                            precoTotal = item.PrecoTotal.ToString("N2")
+                                        });
+                                }
+                            }
+                            else
+                            {
+                                AdicionarLog(
+                                    $"Nenhum item encontrado para venda #{codigoVenda}",
+                                    "AVISO");
+                            }
+
+                            // ==========================================
+                            // BUSCAR CONTA A RECEBER
+                            // ==========================================
+                            AdicionarLog(
+                                $"Buscando contas a receber da venda AFV #{codigoVenda}...",
+                                "API");
+
+                            var contasReceber = BuscarContasReceberAFV(
+                                codigoVenda,
+                                empresa.CNPJ
+                            );
+
+                            if (contasReceber?.Count > 0)
+                                AdicionarLog(
+                                    $"{contasReceber.Count} conta(s) a receber encontrada(s)",
+                                    "SUCESSO");
+
+
+                            string buscaIntegracao = pd.buscaParametroDinamicoThreadSafe(
+                                "INTEGRA_VENDA_AUTOMATICAMENTE_COMERCIAL",
+                                int.Parse(codigoEmpresa),
+                                "INTEGRACAO",
+                                "AUTOMÁTICO AFV → COMERCIAL",
+                                "N");
+
+
+                            if (buscaIntegracao == "N")
+                            {
+                                AdicionarLog(
+                                    $"Integrando venda #{codigoVenda} no modo COMMERCIAL (antigo)...",
                                     "INFO");
 
-                                string sucessoNfc =
-                                    doc.emiteNotaFiscalVenda(
-                                        codigoEVC,
-                                        true);
+                                venda.insereVendaIntegracaoC(
+                                    "AFV",
+                                    codigoVenda,
+                                    dataHoraMovimento,
+                                    totalVenda.ToString("N2"),
+                                    "0",
+                                    totalVenda.ToString("N2"),
+                                    codigoVenda,
+                                    "",
+                                    nomeCliente,
+                                    cpfCliente,
+                                    telefoneCliente,
+                                    "P",
+                                    enderecoCliente,
+                                    "",
+                                    bairroCliente,
+                                    cidadeCliente,
+                                    "",
+                                    "",
+                                    "",
+                                    "",
+                                    DateTime.Now.ToShortDateString(),
+                                    observacaoVenda,
+                                    codCliente,
+                                    1,
+                                    codigoVendedor);
 
-                                if (sucessoNfc == "OK")
+                                string ultcodigointegracao =
+                                    buscaCodigoVendaIntegracaoC();
+
+                                foreach (var item in listaProdutosAFV)
                                 {
-                                    string nfc = "";
+                                    venda.insereVendaIntegracaoD(
+                                        "AFV",
+                                        codigoVenda,
+                                        item.codigoProduto,
+                                        item.nomeProduto,
+                                        item.precoUnitario,
+                                        item.quantidade,
+                                        item.precoTotal,
+                                        "",
+                                        "",
+                                        item.codigoProduto);
+                                }
 
-                                    string sqlNfc = @"select NumeroNota from NotaFiscalC where CodVendaC = @cod";
+                                venda.insereVendaIntegracaoPagamento(
+                                    "AFV",
+                                    codigoVenda,
+                                    "DINHEIRO",
+                                    totalVenda.ToString("N2"),
+                                    "N",
+                                    "",
+                                    1,
+                                    "0,00");
+
+                                AdicionarLog(
+                                    $"Venda #{codigoVenda} integrada no COMMERCIAL",
+                                    "SUCESSO");
+                            }
+                            else
+                            {
+                                AdicionarLog(
+                                    $"Integrando venda #{codigoVenda} no modo SERVIDOR (novo)...",
+                                    "INFO");
+
+                                if (contasReceber == null)
+                                {
+                                    AdicionarLog(
+                                        $"Falha ao buscar contas a receber da venda AFV #{codigoVenda}",
+                                        "ERRO");
+
+                                    continue;
+                                }
+
+                                string valorRecebido =
+                                    totalVenda.ToString("N2")
+                                    .Replace(".", "")
+                                    .Replace(',', '.');
+
+                                string codigoEVC =
+                                    venda.insereVendaC(
+                                        codCliente,
+                                        campo.buscaCampoTabela(
+                                            "Nome",
+                                            "Cliente",
+                                            codCliente),
+                                        "",
+                                        valorRecebido,
+                                        valorRecebido,
+                                        "0",
+                                        codigoEmpresa,
+                                        usuarioVenda,
+                                        observacaoVenda,
+                                        "0",
+                                        "",
+                                        "P",
+                                        "1",
+                                        codigoVenda,
+                                        codigoVendedor);
+
+                                // ======================================
+                                // VALIDAÇÃO DO RETORNO DA VENDA
+                                // ======================================
+                                if (codigoEVC == "0")
+                                {
+                                    AdicionarLog(
+                                        "Erro ao inserir VendaC - Código retornado: 0",
+                                        "ERRO");
+
+                                    continue;
+                                }
+
+                                AdicionarLog(
+                                    $"VendaC inserida com código: {codigoEVC}",
+                                    "SUCESSO");
+
+                                // ======================================
+                                // INSERIR ITENS
+                                // ======================================
+                                AdicionarLog(
+                                    $"Inserindo {listaProdutosAFV.Count} iten(s) na VendaD...",
+                                    "DB");
+
+                                foreach (var item in listaProdutosAFV)
+                                {
+                                    string unidade = "";
+                                    string precoCusto = "";
+
+                                    string sqlUnidade = @"
+                                SELECT Unidade, pre.PrecoCusto 
+                                FROM Produto prd 
+                                INNER JOIN ProdutoPreco pre ON pre.CodProduto = prd.Codigo 
+                                WHERE prd.Codigo = @prod AND pre.CodEmp = @emp";
 
                                     using (SqlConnection con = conexao.Nova())
-                                    using (SqlCommand cmd = new SqlCommand(sqlNfc, con))
+                                    using (SqlCommand cmd = new SqlCommand(sqlUnidade, con))
                                     {
-                                        cmd.Parameters.AddWithValue("@cod", codigoEVC);
+                                        cmd.Parameters.AddWithValue("@prod", item.codigoProduto);
+                                        cmd.Parameters.AddWithValue("@emp", codigoEmpresa);
 
                                         using (SqlDataReader dr = cmd.ExecuteReader())
                                         {
                                             if (dr.Read())
-                                                nfc = dr["NumeroNota"].ToString();
+                                            {
+                                                unidade = dr["Unidade"].ToString();
+                                                precoCusto =
+                                                    decimal.Parse(dr["PrecoCusto"].ToString()).ToString("N2");
+                                            }
                                         }
                                     }
 
-                                    doc.enviarEmailDanfeAutomatico(
-                                        nfc,
-                                        int.Parse(codigoEmpresa));
-
-                                    AdicionarLog(
-                                        $"NFe #{nfc} emitida e enviada por e-mail",
-                                        "SUCESSO");
+                                    venda.insereVendaD(
+                                        codigoEVC,
+                                        item.codigoProduto,
+                                        item.nomeProduto,
+                                        item.quantidade,
+                                        item.precoUnitario,
+                                        unidade,
+                                        (listaProdutosAFV.IndexOf(item) + 1).ToString(),
+                                        codigoEmpresa,
+                                        item.precoTotal,
+                                        precoCusto,
+                                        "0",
+                                        "",
+                                        "");
                                 }
-                                else
+
+                                AdicionarLog(
+                                    "Itens inseridos com sucesso",
+                                    "SUCESSO");
+
+                                // ======================================
+                                // INSERIR PAGAMENTOS
+                                // ======================================
+                                AdicionarLog(
+                                    $"Inserindo {contasReceber.Count} pagamento(s)...",
+                                    "DB");
+
+                                foreach (var receber in contasReceber)
+                                {
+                                    venda.insereVendaPagamento(
+                                        codigoEVC,
+                                        receber.FormaPagamento,
+                                        receber.DataMovimento,
+                                        receber.DataVencimento,
+                                        receber.Valor.ToString("N2"),
+                                        receber.CodEmp,
+                                        receber.Usuario,
+                                        receber.CodCliente,
+                                        campo.buscaCampoTabela(
+                                            "Nome",
+                                            "Cliente",
+                                            receber.CodCliente.ToString()),
+                                        receber.Observacao);
+                                }
+
+                                AdicionarLog(
+                                    "Pagamentos inseridos com sucesso",
+                                    "SUCESSO");
+
+                                // ======================================
+                                // EMITIR NFE AUTOMÁTICA
+                                // ======================================
+                                string buscaEmitirNFC = pd.buscaParametroDinamicoThreadSafe(
+                                    "EMITIR_NFE_AUTOMATICAMENTE_APOS_INTEGRACAO_VENDA",
+                                    int.Parse(codigoEmpresa),
+                                    "INTEGRACAO",
+                                    "EMITIR NFE AUTO",
+                                    "N");
+
+                                if (buscaEmitirNFC == "S")
                                 {
                                     AdicionarLog(
-                                        $"Erro ao emitir NFe: {sucessoNfc}",
-                                        "ERRO");
+                                        $"Emitindo NFe automática para venda {codigoEVC}...",
+                                        "INFO");
+
+                                    string sucessoNfc =
+                                        doc.emiteNotaFiscalVenda(
+                                            codigoEVC,
+                                            true);
+
+                                    if (sucessoNfc == "OK")
+                                    {
+                                        string nfc = "";
+
+                                        string sqlNfc = @"select NumeroNota from NotaFiscalC where CodVendaC = @cod";
+
+                                        using (SqlConnection con = conexao.Nova())
+                                        using (SqlCommand cmd = new SqlCommand(sqlNfc, con))
+                                        {
+                                            cmd.Parameters.AddWithValue("@cod", codigoEVC);
+
+                                            using (SqlDataReader dr = cmd.ExecuteReader())
+                                            {
+                                                if (dr.Read())
+                                                    nfc = dr["NumeroNota"].ToString();
+                                            }
+                                        }
+
+                                        doc.enviarEmailDanfeAutomatico(
+                                            nfc,
+                                            int.Parse(codigoEmpresa));
+
+                                        AdicionarLog(
+                                            $"NFe #{nfc} emitida e enviada por e-mail",
+                                            "SUCESSO");
+                                    }
+                                    else
+                                    {
+                                        AdicionarLog(
+                                            $"Erro ao emitir NFe: {sucessoNfc}",
+                                            "ERRO");
+                                    }
                                 }
+
+                                // ======================================
+                                // FINALIZAR VENDA
+                                // ======================================
+                                AdicionarLog(
+                                    $"Finalizando venda {codigoEVC}...",
+                                    "DB");
+
+                                using (SqlConnection con = conexao.Nova())
+                                using (SqlCommand cmd =
+                                    new SqlCommand(
+                                        "update VendaC set Status = 'F' where Codigo = @cod",
+                                        con))
+                                {
+                                    cmd.Parameters.AddWithValue("@cod", codigoEVC);
+                                    cmd.ExecuteNonQuery();
+                                }
+
+                                AdicionarLog(
+                                    $"Venda {codigoEVC} finalizada",
+                                    "SUCESSO");
                             }
 
-                            // ======================================
-                            // FINALIZAR VENDA
-                            // ======================================
+                            // ==========================================
+                            // ATUALIZAR STATUS NA API
+                            // ==========================================
                             AdicionarLog(
-                                $"Finalizando venda {codigoEVC}...",
-                                "DB");
+                                $"Atualizando status da venda AFV #{codigoVenda} para 'Integrada'...",
+                                "API");
 
-                            using (SqlConnection con = conexao.Nova())
-                            using (SqlCommand cmd =
-                                new SqlCommand(
-                                    "update VendaC set Status = 'F' where Codigo = @cod",
-                                    con))
-                            {
-                                cmd.Parameters.AddWithValue("@cod", codigoEVC);
-                                cmd.ExecuteNonQuery();
-                            }
+                            if (AtualizarStatusVendaAFV(codigoVenda))
+                                AdicionarLog(
+                                    "Status atualizado com sucesso",
+                                    "SUCESSO");
+                            else
+                                AdicionarLog(
+                                    "Falha ao atualizar status",
+                                    "ERRO");
 
                             AdicionarLog(
-                                $"Venda {codigoEVC} finalizada",
-                                "SUCESSO");
+                                $"═══ Venda AFV #{codigoVenda} processada completamente ═══",
+                                "FIM");
                         }
-
-                        // ==========================================
-                        // ATUALIZAR STATUS NA API
-                        // ==========================================
-                        AdicionarLog(
-                            $"Atualizando status da venda AFV #{codigoVenda} para 'Integrada'...",
-                            "API");
-
-                        if (AtualizarStatusVendaAFV(codigoVenda))
+                        catch (Exception erro)
+                        {
                             AdicionarLog(
-                                "Status atualizado com sucesso",
-                                "SUCESSO");
-                        else
-                            AdicionarLog(
-                                "Falha ao atualizar status",
+                                $"Erro na integração AFV - Empresa {empresa.NomeReduzido}: " + erro.Message,
                                 "ERRO");
-
-                        AdicionarLog(
-                            $"═══ Venda AFV #{codigoVenda} processada completamente ═══",
-                            "FIM");
+                        }
                     }
 
                     AdicionarLog(
@@ -2601,8 +2627,6 @@ namespace Tarefas
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -2637,13 +2661,11 @@ namespace Tarefas
 
         public List<ReceberAFVResponse> BuscarContasReceberAFV(string codigoVenda, string cnpj)
         {
-            List<ReceberAFVResponse> contas = new List<ReceberAFVResponse>();
+            List<ReceberAFVResponse> contas = null;
 
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
@@ -2673,13 +2695,11 @@ namespace Tarefas
 
         public List<ItemAFVResponse> BuscarItensVendaAFV(string codigoVenda, string cnpj)
         {
-            List<ItemAFVResponse> itens = new List<ItemAFVResponse>();
+            List<ItemAFVResponse> itens = null;
 
             try
             {
                 System.Net.ServicePointManager.SecurityProtocol =
-                    System.Net.SecurityProtocolType.Tls |
-                    System.Net.SecurityProtocolType.Tls11 |
                     System.Net.SecurityProtocolType.Tls12;
 
                 using (var cliente = new System.Net.Http.HttpClient())
