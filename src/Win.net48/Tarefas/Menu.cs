@@ -983,7 +983,7 @@ namespace Tarefas
                 }
 
                 string connectionString =
-                    $"Data Source={servidor};Initial Catalog={banco};User ID=sa;Password={ini.IniReadValue("CONEXAO", "Senha")};Connection Timeout=300;";
+                    Conexao.StringConexao("CONEXAO") + "Connection Timeout=300;";
 
                 connBackup = new SqlConnection(connectionString);
 
