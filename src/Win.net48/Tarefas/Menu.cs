@@ -1663,12 +1663,12 @@ namespace Tarefas
                             AdicionarLog($"Processando vendas canceladas (Empresa {codigoEmpresa})...", "DB");
                             List<vendasCanceladasNuvem> listaVendasCanceladas = new List<vendasCanceladasNuvem>();
 
-                            string sqlVendasCchaques = @"SELECT CodVendaC 
+                            string sqlVendasCanceladas = @"SELECT CodVendaC 
                                          FROM VendaCancelamentoC 
                                          WHERE CodEmp = @ce AND EnviadoServidor IS NULL";
 
                             using (SqlConnection con = conexao.Nova())
-                            using (SqlCommand cmd = new SqlCommand(sqlVendasCchaques, con))
+                            using (SqlCommand cmd = new SqlCommand(sqlVendasCanceladas, con))
                             {
                                 cmd.Parameters.AddWithValue("@ce", codigoEmpresa);
                                 using (SqlDataReader dr = cmd.ExecuteReader())
