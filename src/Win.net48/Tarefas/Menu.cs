@@ -3174,19 +3174,19 @@ VALUES
         {
             try
             {
-                ConexaoThread connNuvem = new ConexaoThread();
+                ConexaoThread conexaoLocal = new ConexaoThread();
                 string cnpjCliente = "";
                 string nomeCliente = "";
 
-                using (SqlConnection cmdNuvem = connNuvem.Nova())
-                using (SqlCommand comandoNuvem = new SqlCommand(@"
+                using (SqlConnection conLocal = conexaoLocal.Nova())
+                using (SqlCommand cmdLocal = new SqlCommand(@"
 SELECT TOP 1 
     ISNULL(Cnpj, '') AS Cnpj,
     ISNULL(Razao, ISNULL(NomeReduzido, '')) AS NomeCliente
 FROM Empresa 
 WHERE Codigo = 1
-", cmdNuvem))
-                using (SqlDataReader dr = comandoNuvem.ExecuteReader())
+", conLocal))
+                using (SqlDataReader dr = cmdLocal.ExecuteReader())
                 {
                     if (dr.Read())
                     {
