@@ -134,7 +134,7 @@ namespace Tarefas
                         using (System.Net.Http.HttpClient cliente = new System.Net.Http.HttpClient())
                         {
                             string urlConsulta =
-                                "http://api.obvano.example/api/cliente/buscar/" + listandoEmpresas[0].cnpj;
+                                API_BASE_URL + "/cliente/buscar/" + listandoEmpresas[0].cnpj;
 
                             HttpResponseMessage r = cliente.GetAsync(urlConsulta).Result;
 
