@@ -1257,8 +1257,8 @@ namespace Tarefas
                 AdicionarLog("Iniciando thread de execução principal", "INICIO");
                 Task.Run(() => executa());
 
-                string utilizaIntegracaoNFCE = pd.buscaParametroDinamicoThreadSafe("UTILIZA_INTEGRACAO_PEDIDO_FORCA_VENDAS", 1, "INTEGRAÇÃO", "UTILIZA APLICAÇÃO PARA INTEGRAÇÃO DE PEDIDOS ATRAVÉS DO APP FORÇA DE VENDAS. S=SIM N=NÃO. PADRÃO=N", "N");
-                if (utilizaIntegracaoNFCE == "S")
+                string utilizaIntegracaoForcaVendas = pd.buscaParametroDinamicoThreadSafe("UTILIZA_INTEGRACAO_PEDIDO_FORCA_VENDAS", 1, "INTEGRAÇÃO", "UTILIZA APLICAÇÃO PARA INTEGRAÇÃO DE PEDIDOS ATRAVÉS DO APP FORÇA DE VENDAS. S=SIM N=NÃO. PADRÃO=N", "N");
+                if (utilizaIntegracaoForcaVendas == "S")
                 {
                     AdicionarLog("Iniciando envio de carga AFV", "INICIO");
                     Task.Run(() => EnvioCargaAFV());
