@@ -504,9 +504,6 @@ namespace Tarefas
                     {
                         conexao.desconectar();
                         string sql = "select distinct(NCM) from Produto where NCM != ''";
-                        SqlCommand comm = new SqlCommand(sql, conexao.conectar());
-                        conexao.conectar();
-
                         SqlCommand cmmd = new SqlCommand(sql, conexao.conectar());
                         conexao.conectar();
 
