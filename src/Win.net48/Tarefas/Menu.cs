@@ -1193,7 +1193,7 @@ namespace Tarefas
             progressBarStatus.Style = ProgressBarStyle.Marquee;
             progressBarStatus.MarqueeAnimationSpeed = 30;
 
-            // ✅ Inicializa o menu de contexto
+            // Inicializa o menu de contexto
             ContextMenu contextMenu = new ContextMenu();
             contextMenu.MenuItems.Add(new MenuItem("Enviar Relatórios",
                 btnEnviarRelatorios_Click));
@@ -1210,7 +1210,7 @@ namespace Tarefas
                 AdicionarLog("Aguardando 30 segundos para iniciar as rotinas...", "INFO");
                 await Task.Delay(30000);
 
-                // ✅ Inicializa os componentes
+                // Inicializa os componentes
                 AdicionarLog("Tempo de espera concluído. Inicializando componentes...", "INFO");
                 InicializarComponentesTarefas();
 
